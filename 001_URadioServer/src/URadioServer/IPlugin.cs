@@ -1,0 +1,15 @@
+using System;
+using UCIS.Core;
+namespace URadioServer
+{
+    public interface IPluginInvoker
+    {
+        Object InvokeMethod(String method, params Object[] args);
+    }
+
+    public enum PluginTypes
+    {
+        RadioDriver,
+        AudioRecorder
+    }
+}

@@ -1,0 +1,79 @@
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+
+namespace URadioServer
+{
+    /// <summary>
+    /// IPT AntennaRotator control interface
+    /// </summary>
+    internal class AntennaRotatorArsWin : IAntennaRotator
+    {
+        private ReceiverManager manager;
+        private TcpClient _TCPClient;
+        private ISettingsCollection configuration;
+
+        public AntennaRotatorArsWin(ReceiverManager m, ISettingsCollection c)
+        {
+            manager = m;
+            Open(c);
+        }
+
+        public void Open(ISettingsCollection config)
+        {
+            configuration = config;             
+        }
+
+        public void Close()
+        {
+            if (this._TCPClient != null)
+            {
+                try
+                {
+                    _TCPClient.GetStream().Close();
+                }
+                catch {}
+                try
+                {
+                    _TCPClient.Close();
+                }
+                catch { }
+                this._TCPClient = null;
+            }
+        }
+
+        public bool Rotate(int value)
+        {
+            if (value < 0 || value > 360)
+                return false;
+
+            try
+            {
+                if (_TCPClient == null || !_TCPClient.Connected)
+                {
+                    _TCPClient = new TcpClient();
+                    _TCPClient.Connect(configuration.GetItem("Antenna.Rotator.Host", "localhost"), int.Parse(configuration["Antenna.Rotator.Port"]));
+                    if (!_TCPClient.Connected)
+                    {
+                        _TCPClient = null;
+                        return false;
+                    }
+                }
+
+                NetworkStream strm = _TCPClient.GetStream();
+
+                StreamWriter rd = new StreamWriter(strm, System.Text.Encoding.ASCII);
+                rd.NewLine = "\r\n";
+                rd.AutoFlush = true;
+
+                rd.WriteLine("GA:" + value.ToString());
+                
+                return true;
+            }
+            catch
+            {
+                return false;
+            } 
+        }
+    }
+}
