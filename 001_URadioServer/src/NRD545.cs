@@ -4,6 +4,11 @@ using URadioServer;
 using URadioServer.Radio;
 using URadioServer.Serial;
 
+namespace URadioServer.Serial
+{
+	public enum Mode : byte { AM = 1, WFM, NFM, LSB, USB, CW, FM, USBN }
+}
+
 namespace Radio.Other
 {
 	public class NRD545 : NRD525

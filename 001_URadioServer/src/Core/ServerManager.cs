@@ -71,6 +71,17 @@ namespace URadioServer
 		Console = 1,
 		GUI = 2,
 		Service = 3,
+		SDRSharp = 4,
+	}
+
+	public enum ServerState : byte
+	{
+		ServerOffline = 0,
+		ServerOnline = 1,
+		ServerStarting = 10,
+		ServerStopped = 11,
+		ServerError = 12,
+		ReceiverOffline = 13,
 	}
 
 	public interface IServerFrontend
@@ -92,7 +103,7 @@ namespace URadioServer
 
 		bool HubConnected { get; }
 
-		int Status { get; }
+		ServerState Status { get; }
 		int ReceiversCount { get; }
 		int ReceiversOnline { get; }
 		int Users { get; }

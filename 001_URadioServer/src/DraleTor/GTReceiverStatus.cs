@@ -10,4 +10,10 @@ namespace URadioServer.DraleTor
 		ReceiverOffline = 13,
 		New = 14,
 	}
+
+	internal enum GTLevels : sbyte
+	{
+		Player = 36,
+		Listener = 37,
+	}
 }

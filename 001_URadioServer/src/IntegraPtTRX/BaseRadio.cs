@@ -9,7 +9,7 @@ namespace URadioServer
 
         #region "V.2 Externally Used Radio Control Things"
 
-        public virtual void Open(UCIS.Core.ISettingsCollection Config)
+        public virtual void Open(ISettingsCollection Config)
         { }
         protected int pFrequency;
         protected EModulation pModulation;
@@ -271,7 +271,7 @@ namespace URadioServer
                 Request.Status = ChangeRequest.EStatus.Processed;
             }
 
-            public override void Open(UCIS.Core.ISettingsCollection Config)
+            public override void Open(ISettingsCollection Config)
             {
                 base.Open(Config);
                 this.WorkerStarted();
@@ -523,9 +523,9 @@ namespace URadioServer
             this._Capabilities.Modes.Add((byte)6, "CW");
         }
 
-        private UCIS.Core.ISettingsCollection _Configuration;
+        private ISettingsCollection _Configuration;
 
-        public void Configure(UCIS.Core.ISettingsCollection Config)
+        public void Configure(ISettingsCollection Config)
         {
             this._Configuration = Config;
         }

@@ -2,6 +2,7 @@ using System;
 using System.IO.Ports;
 using URadioServer;
 using URadioServer.Radio;
+using EMode = URadioServer.Radio.EModulation;
 using System.Text;
 using System.Threading;
 

@@ -3,6 +3,7 @@ using System.Threading;
 using System.IO.Ports;
 using URadioServer;
 using URadioServer.Radio;
+using EMode = URadioServer.Radio.EModulation;
 using System.Text;
 
 namespace Radio.Other

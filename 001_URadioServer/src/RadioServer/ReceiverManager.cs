@@ -509,7 +509,7 @@ namespace URadioServer
 						decimal position;
 						if (decimal.TryParse(args["VALUE"], System.Globalization.NumberStyles.Float, System.Globalization.NumberFormatInfo.InvariantInfo, out position)) {
 							var degreePosition = Math.Max(0, Math.Min(255, (int)(position * 255 / 360)));
-							if (RadioManager.SetOption(source, ReceiverOptions.AntennaRotation, (byte)degreePosition) == RadioManager.RadioCommandResult.Success) {
+							if (RadioManager.SetOption(source, ReceiverOptions.AntennaRotation, (byte)degreePosition) == RadioManager.Result.OK) {
 								return;
 							} else {
 								source.ChatMessage(this, "* Rotator: rejected");

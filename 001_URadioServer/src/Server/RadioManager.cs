@@ -331,6 +331,9 @@ namespace URadioServer
 				case ReceiverOptions.StereoMono:
 				case ReceiverOptions.AntennaSwitch:
 				case ReceiverOptions.RadioText:
+				case ReceiverOptions.CWOffset:
+				case ReceiverOptions.AudioFilter:
+				case ReceiverOptions.AudioSquelch:
 					res = ExecuteCommand(cmd);
 					Value = cmd.Value;
 					return res;

@@ -243,7 +243,7 @@ namespace URadioServer
                     Socket.WriteStartDocument();
                     Socket.WriteStartElement("STREAMS");
 
-                    if (Socket is ForwardedXmlSocket && _server.RelayMode == ProxySettings.ERelayMode.ProxyManaged)
+                    if (Socket is ForwardedXmlSocket && _server.RelayMode == ServerManager.RelayModes.Files)
                     {
                         // In this case, the string does not matter, the proxy will discard it anyway
                         Socket.WriteElementString("STREAM", Receiver.Audio.Encoders[0].Mountpoint);
@@ -566,7 +566,7 @@ namespace URadioServer
 
                 case "AUDIO":
                     this.ChatMessage("* Starting audio: " + Arg[1] + " quality.");
-                    if (Server.RelayMode != ProxySettings.ERelayMode.No || Socket is ForwardedXmlSocket)
+                    if (Server.RelayMode != ServerManager.RelayModes.None || Socket is ForwardedXmlSocket)
                     {
                         if (Server.AudioRelayUrl != null)
                             SendCommand("PLAY", Server.AudioRelayUrl + "s/" + Session + "/" + Arg[1]);

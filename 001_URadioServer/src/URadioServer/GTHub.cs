@@ -147,7 +147,7 @@ namespace URadioServer
 			if (cfgreply.ContainsKey("AudioRelayBase"))
 				_server.AudioRelayUrl = cfgreply["AudioRelayBase"].ToString();
 			if (cfgreply.ContainsKey("ForceAudioRelay"))
-				_server.RelayMode = cfgreply["ForceAudioRelay"].ToByte();
+				_server.RelayMode = (ServerManager.RelayModes)cfgreply["ForceAudioRelay"].ToByte();
 
 			_communicator = new PmlCommunicator(PmlChannel, false);
 			_communicator.ChannelRequestReceived += onSessionRequestReceived;
@@ -330,7 +330,7 @@ namespace URadioServer
 							if(req.GetChild("AudioRelayBase")!=null)
 								_server.AudioRelayUrl=req.GetChild("AudioRelayBase").ToString();
 							if(req.GetChild("ForceAudioRelay")!=null)
-								_server.RelayMode=req.GetChild("ForceAudioRelay").ToByte();
+								_server.RelayMode=(ServerManager.RelayModes)req.GetChild("ForceAudioRelay").ToByte();
 							ServerManager.loadConfigurationFromPml(_server.Configuration,newconf);
 							_server.Configuration.Save();
 							return;

@@ -7,6 +7,10 @@ namespace URadioServer
         Object InvokeMethod(String method, params Object[] args);
     }
 
+    public interface IPlugin
+    {
+    }
+
     public enum PluginTypes
     {
         RadioDriver,

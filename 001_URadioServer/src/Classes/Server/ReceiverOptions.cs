@@ -10,12 +10,15 @@ namespace URadioServer.Radio
         Squelch = 2,
         IfShift = 3,
         RfGain = 4,
+        CWOffset = 5,
 
         Attenuator = 100,
         AGC = 101,
         NoiseBlanker = 102,
         VSC = 103,
         StereoMono = 104,
+        AudioFilter = 105,
+        AudioSquelch = 106,
 
         DRM = 150,
         AntennaRotation = 151,

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 
 namespace Radio.External
 {
-	public class TCPIP : URadioServer.External.Protocol
+	public class TCPIP : Radio.External.Protocol
 	{
 		public override URadioServer.UserSetting[] GetSettings()
 		{

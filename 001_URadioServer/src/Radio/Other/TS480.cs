@@ -9,11 +9,6 @@ namespace Radio.Other
 {
 	internal class TS480 : IReceiver, URadioServer.IPluginSettings
 	{
-		object IReceiver.Driver
-		{
-			get { return null; }
-		}
-
 		public UserSetting[] GetSettings()
 		{
 			return new UserSetting[]{

@@ -8,11 +8,6 @@ namespace Radio.Yaesu
 {
 	public class FT847 : IReceiver, URadioServer.IPluginSettings
 	{
-		object IReceiver.Driver
-		{
-			get { return null; }
-		}
-
 		public UserSetting[] GetSettings()
 		{
 			return new UserSetting[]{

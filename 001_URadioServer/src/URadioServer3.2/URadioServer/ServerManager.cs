@@ -48,7 +48,9 @@ namespace URadioServer
         internal HTTP.HTTPServer HTTPServer { get { return _httpServer; } }
 
         internal string AudioRelayUrl;
-        internal byte RelayMode;
+        internal RelayModes RelayMode;
+
+        internal enum RelayModes : byte { None, Files }
 
         void init()
         {
@@ -985,9 +987,9 @@ namespace URadioServer
             }
         }
 
-        int IServerManager.Status
+        ServerState IServerManager.Status
         {
-            get { return (int) NodeStatus; }
+            get { return (ServerState) NodeStatus; }
         }
     }
 }

@@ -92,43 +92,43 @@ namespace URadioServer.SDRSharp1444Plugin
             {
                 case ReceiverOptions.Volume: //Audio volume
                     audiosource.SetVolume(Value);
-                    return Result.Ok;
+                    return Result.OK;
 
-                case ReceiverOptions.Level: //Squelch level
+                case ReceiverOptions.Squelch: //Squelch level
                     control.SquelchEnabled = (Value != 0);
                     control.SquelchThreshold = (Value * 100 / 255);
                     rsquelch = (Value);
-                    return Result.Ok;
+                    return Result.OK;
 
                 case ReceiverOptions.CWOffset: //Cw Offset
                     control.CWShift = Value - 128;
-                    return Result.Ok;
+                    return Result.OK;
 
                 case ReceiverOptions.AGC://AGC
                     if (Value > 1) Value = 1;
                     control.UseAgc = (Value != 0);
-                    return Result.Ok;
+                    return Result.OK;
 
                 case ReceiverOptions.AudioFilter://Audio Filter
                     if (Value > 1) Value = 1;
                     control.FilterAudio = (Value != 0);
-                    return Result.Ok;
+                    return Result.OK;
 
                 case ReceiverOptions.AudioSquelch: //Audio squelch
-                    return Result.Unsupported;
+                    return Result.ERR_Func;
 
-                case ReceiverOptions.Stereo://FM Stereo Enable
+                case ReceiverOptions.StereoMono://FM Stereo Enable
                     if (Value > 1) Value = 1;
                     control.FmStereo = (Value != 0);
-                    return Result.Ok;
+                    return Result.OK;
                 default:
-                    return Result.Unsupported;
+                    return Result.ERR_Func;
             }
         }
 
         Result IReceiver.ChangeRadioText()
         {
-            return Result.Unsupported;
+            return Result.ERR_Func;
         }
 
         void IReceiver.Close()
@@ -152,7 +152,7 @@ namespace URadioServer.SDRSharp1444Plugin
                 if (RadioTextChanged != null)
                     RadioTextChanged(this, new RadioTextChangedEventArgs(newRadioText));
             }
-            return Result.Ok;
+            return Result.OK;
         }
 
         void IReceiver.Open()
@@ -203,7 +203,7 @@ namespace URadioServer.SDRSharp1444Plugin
                         break;
                 }
                 if (mode != 0)
-                    SetOption(ReceiverOptions.Level, ref rsquelch);
+                    SetOption(ReceiverOptions.Squelch, ref rsquelch);
                 if (mode != 0 && rmode != previousMode)
                 {
                     if (rmode == 4 || rmode == 5)
@@ -233,7 +233,7 @@ namespace URadioServer.SDRSharp1444Plugin
                 control.FilterBandwidth = filter * 1000;
                 rfilter = filter;
             }
-            return Result.Ok;
+            return Result.OK;
         }
     }
 }

@@ -41,7 +41,7 @@ namespace Radio.Icom
 				case (int)ECModes.P25:
 				case (int)ECModes.DSTAR:
 					{
-							return new byte[] { (byte)ECFilters.narrow, (byte)ECFilters.medium, (byte)ECFilters.normal, (byte)ECFilters.wide1, (byte)ECFilters.wide2 };
+							return new byte[] { (byte)EFilters.narrow, (byte)EFilters.medium, (byte)EFilters.normal, (byte)EFilters.wide1, (byte)EFilters.wide2 };
 					}
 				default:
 					return base.CheckModeAndFilters(ref mode);
