@@ -133,6 +133,7 @@ namespace URadioServer
                 string[] kv;
                 lock (items)
                 {
+                    items.Clear();
                     while ((l = reader.ReadLine()) != null)
                     {
                         kv = l.Split(sep, 2);

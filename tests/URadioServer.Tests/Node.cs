@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using HubStandIn;
@@ -28,7 +30,7 @@ namespace URadioServer.Tests
 		static int _nextPort = 18100;
 
 		/// <summary>Writes the node's and the hub's configuration, starts the hub, then the server.</summary>
-		public Node(Dictionary<string, string> receiver = null, string config = "", bool startHub = true)
+		public Node(Dictionary<string, string> receiver = null, string config = "", bool startHub = true, bool process = false)
 		{
 			Dir = Path.Combine(Path.GetTempPath(), "urs-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Dir);
@@ -39,12 +41,42 @@ namespace URadioServer.Tests
 			Hub.Data["Node." + NodeID + ".Receivers"] = "1";
 			foreach (var kv in receiver ?? new Dictionary<string, string> { { "Radio.Driver", "Radio.Other.dll" }, { "Radio.Type", "Dummy" } })
 				Hub.Data["Receiver.1." + kv.Key] = kv.Value;
-			File.WriteAllText(Path.Combine(Dir, "URadioServer.cfg"), (config.Contains("NodeID=") ? "" : "NodeID=" + NodeID + "\n") +
-				"Server.Port=" + Port + "\nServer.UPnP=0\nRecorder.Driver=Recorder.ALSA.dll\nRecorder.ALSA.Device=null\n" + config);
+			var cfg = new Dictionary<string, string> { { "NodeID", NodeID.ToString() }, { "Server.Port", Port.ToString() }, { "Server.UPnP", "0" }, { "Recorder.Driver", "Recorder.ALSA.dll" }, { "Recorder.ALSA.Device", "null" } };
+			foreach (string line in config.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+				cfg[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
+			File.WriteAllLines(Path.Combine(Dir, "URadioServer.cfg"), cfg.Select(kv => kv.Key + "=" + kv.Value));
+			Port = int.Parse(cfg["Server.Port"]);
 			Environment.CurrentDirectory = Dir;
 			if (startHub) Hub.Start(9393);
+			if (process)
+			{
+				Process = StartProgram(Dir);
+				return;
+			}
 			_thread = new Thread(delegate () { Server.Run(this); });
 			_thread.Start();
+		}
+
+		/// <summary>The console program, as users start it: mono URadioServer.exe in the working directory.</summary>
+		public static Process StartProgram(string dir)
+		{
+			return System.Diagnostics.Process.Start(new ProcessStartInfo("mono", ProgramPath) { WorkingDirectory = dir, UseShellExecute = false });
+		}
+
+		/// <summary>URadioServer.exe in the build output (not xunit's shadow copy).</summary>
+		public static readonly string ProgramPath = new Uri(typeof(ServerManager).Assembly.CodeBase).LocalPath;
+
+		/// <summary>The process of the console program, when the node runs as one.</summary>
+		public Process Process;
+
+		/// <summary>The pid in URadioServer.pid, 0 when there is none.</summary>
+		public int PidFile
+		{
+			get
+			{
+				try { return int.Parse(File.ReadAllLines(Path.Combine(Dir, "URadioServer.pid"))[0]); }
+				catch (Exception) { return 0; }
+			}
 		}
 
 		public static readonly Guid NodeID = new Guid("00000000-0000-0000-0000-000000000042");
@@ -73,8 +105,16 @@ namespace URadioServer.Tests
 
 		public void Dispose()
 		{
-			try { Server.CompleteShutdown(); } catch { }
-			_thread.Join(10000);
+			if (Process != null)
+			{
+				foreach (int pid in new[] { Process.Id, PidFile })
+					try { System.Diagnostics.Process.GetProcessById(pid).Kill(); } catch { }
+			}
+			else
+			{
+				try { Server.CompleteShutdown(); } catch { }
+				_thread.Join(10000);
+			}
 			Hub.Stop();
 			Environment.CurrentDirectory = _oldDir;
 			try { Directory.Delete(Dir, true); } catch { }

@@ -123,7 +123,7 @@ namespace Recorder.ALSA {
             while (!closing) {
                 // Wait for activation
                 Logger.LogA("Recorder.ALSA.CaptureSub Idle");
-                while (!Activate) {
+                while (!Activate && !closing) {
                     Thread.Sleep(200);
                 }
                 // Open sound device
