@@ -27,8 +27,8 @@ namespace URadioServer.Tests
 
 		static int _nextPort = 18100;
 
-		/// <summary>Writes the node's and the hub's configuration, starts the hub, then the server.</summary>
-		public Node(Dictionary<string, string> receiver = null, string config = "", bool startHub = true)
+		/// <summary>Writes the node's and the hub's configuration, starts the hub, then the server (unless startServer is false).</summary>
+		public Node(Dictionary<string, string> receiver = null, string config = "", bool startHub = true, bool startServer = true)
 		{
 			Dir = Path.Combine(Path.GetTempPath(), "urs-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Dir);
@@ -44,7 +44,7 @@ namespace URadioServer.Tests
 			Environment.CurrentDirectory = Dir;
 			if (startHub) Hub.Start(9393);
 			_thread = new Thread(delegate () { Server.Run(this); });
-			_thread.Start();
+			if (startServer) _thread.Start();
 		}
 
 		public static readonly Guid NodeID = new Guid("00000000-0000-0000-0000-000000000042");
@@ -74,7 +74,7 @@ namespace URadioServer.Tests
 		public void Dispose()
 		{
 			try { Server.CompleteShutdown(); } catch { }
-			_thread.Join(10000);
+			if (_thread.IsAlive) _thread.Join(10000);
 			Hub.Stop();
 			Environment.CurrentDirectory = _oldDir;
 			try { Directory.Delete(Dir, true); } catch { }
