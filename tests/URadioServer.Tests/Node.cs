@@ -29,8 +29,8 @@ namespace URadioServer.Tests
 
 		static int _nextPort = 18100;
 
-		/// <summary>Writes the node's and the hub's configuration, starts the hub, then the server.</summary>
-		public Node(Dictionary<string, string> receiver = null, string config = "", bool startHub = true, bool process = false)
+		/// <summary>Writes the node's and the hub's configuration, starts the hub, then the server (unless startServer is false), in process or as a program.</summary>
+		public Node(Dictionary<string, string> receiver = null, string config = "", bool startHub = true, bool process = false, bool startServer = true)
 		{
 			Dir = Path.Combine(Path.GetTempPath(), "urs-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Dir);
@@ -54,7 +54,7 @@ namespace URadioServer.Tests
 				return;
 			}
 			_thread = new Thread(delegate () { Server.Run(this); });
-			_thread.Start();
+			if (startServer) _thread.Start();
 		}
 
 		/// <summary>The console program, as users start it: mono URadioServer.exe in the working directory.</summary>
@@ -113,7 +113,7 @@ namespace URadioServer.Tests
 			else
 			{
 				try { Server.CompleteShutdown(); } catch { }
-				_thread.Join(10000);
+				if (_thread.IsAlive) _thread.Join(10000);
 			}
 			Hub.Stop();
 			Environment.CurrentDirectory = _oldDir;
