@@ -40,8 +40,8 @@ namespace Radio.External
 		{
 			return new UserSetting[] {
 				UserSetting.NewText("Radio.External.V4L.Path", "v4l2-ctl"),
-				UserSetting.NewText("Radio.External.FMIO.RadioDevice", "/dev/radio0"),
-				UserSetting.NewText("Radio.External.FMIO.VideoDevice", "/dev/video0")
+				UserSetting.NewText("Radio.External.V4L.RadioDevice", "/dev/radio0"),
+				UserSetting.NewText("Radio.External.V4L.VideoDevice", "/dev/video0")
 			};
 		}
 
@@ -208,9 +208,9 @@ namespace Radio.External
 						if (x2 == -1) continue;
 						// extract the value
 						decimal f;
-						if (!decimal.TryParse(stuff2.Substring(x1, x2 - x1), NumberStyles.Any, 
+						if (!decimal.TryParse(stuff2.Substring(x1 + 1, x2 - x1 - 1), NumberStyles.Any, 
 								NumberFormatInfo.InvariantInfo, out f)) continue;
-						_Frequency = (ulong)(f * 1000000m);
+						_Frequency = f;
 						break;
 					case "Signal strength/AFC":
 						int p = stuff2.IndexOf("%");
