@@ -61,6 +61,13 @@ namespace Recorder.ALSA {
             thread.Start();
         }
 
+        public override void Open(int channels, int sampleRate, string device) {
+            devicename = device;
+            base.Open(channels, sampleRate, device);
+            thread = new Thread(new ThreadStart(CaptureSub));
+            thread.Start();
+        }
+
         public override void Close() {
             closing = true;
             if(thread != null && thread.IsAlive) {
@@ -124,6 +131,7 @@ namespace Recorder.ALSA {
                 // Wait for activation
                 Logger.LogA("Recorder.ALSA.CaptureSub Idle");
                 while (!Activate) {
+                    if (closing) return;
                     Thread.Sleep(200);
                 }
                 // Open sound device

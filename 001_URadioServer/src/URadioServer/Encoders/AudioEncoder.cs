@@ -37,7 +37,7 @@ namespace URadioServer {
 		/// Causes to audio encoder to be run on the AudioProccessor thread.</summary>
 		/// <remarks>Please don't perform any long-running operations in this method!</remarks>
 		public abstract void ProcessAudioBlock(byte[] data, int length, int realChannels, int sampleRate);
-		public virtual event EventHandler<LogEntryEventArgs> LogEntry;
+		public EventHandler<LogEntryEventArgs> LogEntry;
 		private AudioProcessor Recorder = null;
 		protected bool HasListeners { get; private set; }
 

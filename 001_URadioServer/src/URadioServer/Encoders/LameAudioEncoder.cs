@@ -5,8 +5,6 @@ using System.IO;
 
 namespace URadioServer {
 	internal class LameAudioEncoder : AudioEncoder {
-		public override event EventHandler<LogEntryEventArgs> LogEntry;
-
 		private ProcessStartInfo EncoderStartInfo = new ProcessStartInfo();
 		private Process AudioEncoderProcess;
 		private Thread EncoderWorker;
@@ -68,7 +66,7 @@ namespace URadioServer {
 			parameters += " -q " + Quality.ToString() + " ";
 			switch (BitrateMode) {
 				case BitrateModes.CBR: parameters += "--cbr"; break;
-				case BitrateModes.VBR: parameters += "--vbr"; break;
+				case BitrateModes.VBR: parameters += "--vbr-old"; break;
 				case BitrateModes.VBR_NEW: parameters += "--vbr-new"; break;
 				case BitrateModes.ABR: parameters += "--abr " + Bitrate.ToString(); break;
 				default: throw new NotSupportedException("Bitrate mode " + BitrateMode.ToString() + " is not supported");

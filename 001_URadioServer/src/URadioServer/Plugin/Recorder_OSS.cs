@@ -27,7 +27,7 @@ namespace Recorder.OSS
 		
 		public URadioServer.UserSetting[] GetSettings()
 		{
-			string[] devices = System.IO.Directory.GetFiles("/dev", "/dev/dsp*", SearchOption.TopDirectoryOnly);
+			string[] devices = System.IO.Directory.GetFiles("/dev", "dsp*", SearchOption.TopDirectoryOnly);
 			return new URadioServer.UserSetting[] {				
 				URadioServer.UserSetting.NewSelectText("Recorder.OSS.Device", devices, "/dev/dsp")
 			};
@@ -39,6 +39,14 @@ namespace Recorder.OSS
 		{
 			AudioDevice = Config.GetItem("Recorder.OSS.Device", "/dev/dsp");
 			base.Open(Config);
+			CaptureWorker = new Thread(CaptureSub);
+			CaptureWorker.Start();
+		}
+		
+		public override void Open(int channels, int sampleRate, string device)
+		{
+			AudioDevice = device;
+			base.Open(channels, sampleRate, device);
 			CaptureWorker = new Thread(CaptureSub);
 			CaptureWorker.Start();
 		}

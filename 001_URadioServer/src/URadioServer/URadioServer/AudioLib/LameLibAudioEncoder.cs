@@ -77,8 +77,6 @@ namespace URadioServer
             }
         }
 
-        public override event EventHandler<LogEntryEventArgs> LogEntry;
-
         public LameLibAudioEncoder()
         {         
         }
