@@ -39,8 +39,9 @@ namespace URadioServer.Tests
 			Hub.Data["Node." + NodeID + ".Receivers"] = "1";
 			foreach (var kv in receiver ?? new Dictionary<string, string> { { "Radio.Driver", "Radio.Other.dll" }, { "Radio.Type", "Dummy" } })
 				Hub.Data["Receiver.1." + kv.Key] = kv.Value;
-			File.WriteAllText(Path.Combine(Dir, "URadioServer.cfg"), (config.Contains("NodeID=") ? "" : "NodeID=" + NodeID + "\n") +
-				"Server.Port=" + Port + "\nServer.UPnP=0\nRecorder.Driver=Recorder.ALSA.dll\nRecorder.ALSA.Device=null\n" + config);
+			// The first line of a key wins, so the test's own lines come before the defaults.
+			File.WriteAllText(Path.Combine(Dir, "URadioServer.cfg"), (config.Contains("NodeID=") ? "" : "NodeID=" + NodeID + "\n") + config +
+				"\nServer.Port=" + Port + "\nServer.UPnP=0\nRecorder.Driver=Recorder.ALSA.dll\nRecorder.ALSA.Device=null\n");
 			Environment.CurrentDirectory = Dir;
 			if (startHub) Hub.Start(9393);
 			_thread = new Thread(delegate () { Server.Run(this); });
