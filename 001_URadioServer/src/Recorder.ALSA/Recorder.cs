@@ -61,6 +61,13 @@ namespace Recorder.ALSA {
             thread.Start();
         }
 
+        public override void Open(int channels, int sampleRate, string device) {
+            devicename = device;
+            base.Open(channels, sampleRate, device);
+            thread = new Thread(new ThreadStart(CaptureSub));
+            thread.Start();
+        }
+
         public override void Close() {
             closing = true;
             if(thread != null && thread.IsAlive) {
@@ -123,7 +130,8 @@ namespace Recorder.ALSA {
             while (!closing) {
                 // Wait for activation
                 Logger.LogA("Recorder.ALSA.CaptureSub Idle");
-                while (!Activate && !closing) {
+                while (!Activate) {
+                    if (closing) return;
                     Thread.Sleep(200);
                 }
                 // Open sound device
