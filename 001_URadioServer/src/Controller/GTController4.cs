@@ -428,7 +428,10 @@ namespace URadioServer
 						Server.Hub.SendGlobalChatMessage(Receiver, this, (string)msg["message"]);
 					break;
 				case "ext":
-					Receiver.ProcessExtMessage(this, (string)msg["extcmd"], (string)msg["extctx"], (IDictionary<string, string>)msg["extargs"]);
+					Dictionary<string, string> extargs = new Dictionary<string, string>();
+					foreach (var pair in (IDictionary<string, PmlElement>)msg["extargs"])
+						extargs.Add(pair.Key, pair.Value.ToString());
+					Receiver.ProcessExtMessage(this, (string)msg["extcmd"], (string)msg["extctx"], extargs);
 					break;
 				case "pong":
 					break;

@@ -7,9 +7,8 @@ namespace UCIS.Pml
 {
 	/// <summary>
 	/// A string-keyed dictionary element that keeps insertion order. Its indexer returns null for a missing key.
-	/// It is also an IDictionary&lt;string,string&gt; view of the same entries (values as (string)element: PmlNull gives null).
 	/// </summary>
-	public class PmlDictionary : PmlElement, IDictionary<string, PmlElement>, IDictionary<string, string>
+	public class PmlDictionary : PmlElement, IDictionary<string, PmlElement>
 	{
 		private readonly Dictionary<string, PmlElement> items = new Dictionary<string, PmlElement>();
 		private readonly List<string> order = new List<string>();
@@ -107,56 +106,6 @@ namespace UCIS.Pml
 		void ICollection<KeyValuePair<string, PmlElement>>.CopyTo(KeyValuePair<string, PmlElement>[] array, int index)
 		{
 			foreach (KeyValuePair<string, PmlElement> kv in this) array[index++] = kv;
-		}
-
-		// The IDictionary<string,string> view.
-		string IDictionary<string, string>.this[string key]
-		{
-			get { return (string)this[key]; }
-			set { this[key] = value; }
-		}
-
-		ICollection<string> IDictionary<string, string>.Values
-		{
-			get { return order.ConvertAll(k => (string)items[k]).AsReadOnly(); }
-		}
-
-		void IDictionary<string, string>.Add(string key, string value)
-		{
-			Add(key, value);
-		}
-
-		bool IDictionary<string, string>.TryGetValue(string key, out string value)
-		{
-			PmlElement e;
-			bool found = items.TryGetValue(key, out e);
-			value = (string)e;
-			return found;
-		}
-
-		void ICollection<KeyValuePair<string, string>>.Add(KeyValuePair<string, string> item)
-		{
-			Add(item.Key, item.Value);
-		}
-
-		bool ICollection<KeyValuePair<string, string>>.Contains(KeyValuePair<string, string> item)
-		{
-			return items.ContainsKey(item.Key) && (string)items[item.Key] == item.Value;
-		}
-
-		bool ICollection<KeyValuePair<string, string>>.Remove(KeyValuePair<string, string> item)
-		{
-			return ((ICollection<KeyValuePair<string, string>>)this).Contains(item) && Remove(item.Key);
-		}
-
-		void ICollection<KeyValuePair<string, string>>.CopyTo(KeyValuePair<string, string>[] array, int index)
-		{
-			foreach (KeyValuePair<string, PmlElement> kv in this) array[index++] = new KeyValuePair<string, string>(kv.Key, (string)kv.Value);
-		}
-
-		IEnumerator<KeyValuePair<string, string>> IEnumerable<KeyValuePair<string, string>>.GetEnumerator()
-		{
-			foreach (KeyValuePair<string, PmlElement> kv in this) yield return new KeyValuePair<string, string>(kv.Key, (string)kv.Value);
 		}
 	}
 }

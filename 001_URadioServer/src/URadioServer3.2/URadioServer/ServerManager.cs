@@ -372,7 +372,7 @@ namespace URadioServer
                 case "SAVEBANDGUIDE":
                     {
                         var receiver = Receivers[0];
-                        return receiver.PmlCall(Request.GetChild("CMD"));
+                        return receiver.PmlCall(Request);
                     }
 
                 case "GLOBALCHAT":
