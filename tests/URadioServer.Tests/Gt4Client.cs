@@ -122,6 +122,16 @@ namespace URadioServer.Tests
 			throw new EndOfStreamException("closed before " + string.Join(" ", texts));
 		}
 
+		/// <summary>Reads messages until one is the command cmd and matches; returns it decoded.</summary>
+		public PmlElement Read(string cmd, Predicate<PmlElement> match = null)
+		{
+			while (true)
+			{
+				PmlElement m = PmlJsonReader.DecodeMessage(ReadUntil("'cmd':'" + cmd + "'"));
+				if (m.GetChild("cmd").ToString() == cmd && (match == null || match(m))) return m;
+			}
+		}
+
 		public void Dispose()
 		{
 			_close();

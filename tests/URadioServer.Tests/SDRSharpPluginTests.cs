@@ -93,37 +93,13 @@ namespace URadioServer.Tests
 		}
 	}
 
-	/// <summary>A GT4 client that the hub forwards to the node: one JSON command per PML string.</summary>
-	sealed class Gt4Client : IDisposable
-	{
-		readonly IPmlChannel _channel;
-
-		public Gt4Client(Hub hub, string session)
-		{
-			_channel = hub.Forward(new PmlDictionary { { "CMD", "CTRL_FWD" }, { "VERSION", 4 }, { "SESSION", session }, { "IP", "127.0.0.1" } });
-		}
-
-		public void Send(string json) { _channel.WriteMessage(new PmlString(json)); }
-
-		/// <summary>Reads commands until one is cmd and matches; the server's pings keep this from waiting forever.</summary>
-		public PmlElement Read(string cmd, Predicate<PmlElement> match = null)
-		{
-			DateTime end = DateTime.UtcNow.AddSeconds(20);
-			while (DateTime.UtcNow < end)
-			{
-				PmlElement m = _channel.ReadMessage();
-				if (m == null) break;
-				m = PmlJsonReader.DecodeMessage(m.ToString());
-				if (m.GetChild("cmd").ToString() == cmd && (match == null || match(m))) return m;
-			}
-			throw new TimeoutException("no " + cmd);
-		}
-
-		public void Dispose() { _channel.Close(); }
-	}
-
 	public class SDRSharpPluginTests
 	{
+		static Gt4Client Forwarded(Hub hub, string session)
+		{
+			return Gt4Client.Forwarded(hub.Forward(new PmlDictionary { { "CMD", "CTRL_FWD" }, { "VERSION", 4 }, { "SESSION", session }, { "IP", "127.0.0.1" } }));
+		}
+
 		[Fact]
 		public void WithoutConfigurationThePanelAssociatesANodeThroughTheWebApi()
 		{
@@ -172,7 +148,7 @@ namespace URadioServer.Tests
 		public void ClientTuningReachesTheHostWithFilterLimitsPerModeAndRdsReachesTheClient()
 		{
 			using (var host = new SdrHost())
-			using (var client = new Gt4Client(host.Node.Online().Hub, "alice1"))
+			using (var client = Forwarded(host.Node.Online().Hub, "alice1"))
 			{
 				client.Read("init");
 				client.Send("{\"cmd\":\"tune\",\"f\":100000000,\"m\":2,\"b\":180}");
@@ -198,7 +174,7 @@ namespace URadioServer.Tests
 		public void OptionsFromAClientReachTheHost()
 		{
 			using (var host = new SdrHost())
-			using (var client = new Gt4Client(host.Node.Online().Hub, "alice1"))
+			using (var client = Forwarded(host.Node.Online().Hub, "alice1"))
 			{
 				client.Read("init");
 				foreach (var option in new[] { new[] { 2, 255 }, new[] { 5, 138 }, new[] { 101, 5 }, new[] { 105, 1 }, new[] { 104, 1 } })
