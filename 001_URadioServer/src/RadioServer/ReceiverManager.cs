@@ -508,7 +508,7 @@ namespace URadioServer
 					if (_antennaRotator != null) {
 						decimal position;
 						if (decimal.TryParse(args["VALUE"], System.Globalization.NumberStyles.Float, System.Globalization.NumberFormatInfo.InvariantInfo, out position)) {
-							var degreePosition = Math.Max(0, Math.Min(255, (int)(position * 255 / 360)));
+							var degreePosition = Math.Max(0, Math.Min(255, (int)(position * 256 / 360)));
 							if (RadioManager.SetOption(source, ReceiverOptions.AntennaRotation, (byte)degreePosition) == RadioManager.Result.OK) {
 								return;
 							} else {
