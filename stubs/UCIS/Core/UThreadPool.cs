@@ -105,10 +105,12 @@ namespace UCIS
 			}
 		}
 
+		/// <summary>Runs one item; while it runs, its thread keeps the process alive (an idle worker does not).</summary>
 		private void Invoke(WaitCallback callback, object state)
 		{
 			try
 			{
+				Thread.CurrentThread.IsBackground = false;
 				callback(state);
 			}
 			catch (Exception ex)
@@ -123,6 +125,10 @@ namespace UCIS
 				{
 					Console.Error.WriteLine("UThreadPool: the OnException handler failed: " + ex2);
 				}
+			}
+			finally
+			{
+				Thread.CurrentThread.IsBackground = true;
 			}
 		}
 	}
