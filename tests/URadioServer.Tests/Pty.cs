@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
@@ -17,6 +18,9 @@ namespace URadioServer.Tests
 		readonly FileStream _device;
 		readonly MemoryStream _received = new MemoryStream();
 		int _readPos;
+
+		/// <summary>Plays a device that answers by itself: after each read it gets everything the driver wrote so far and returns what the device sends back, or null.</summary>
+		public volatile Func<byte[], byte[]> Answer;
 
 		public Pty()
 		{
@@ -40,6 +44,9 @@ namespace URadioServer.Tests
 					{
 						_received.Write(buf, 0, n);
 						Monitor.PulseAll(_received);
+						Func<byte[], byte[]> answer = Answer;
+						byte[] reply = answer == null ? null : answer(_received.ToArray());
+						if (reply != null) Send(reply);
 					}
 			}
 			catch (Exception) { }
@@ -92,6 +99,40 @@ namespace URadioServer.Tests
 		public void Send(string text)
 		{
 			Send(Encoding.ASCII.GetBytes(text));
+		}
+
+		/// <summary>The port's baud rate as the driver set it.</summary>
+		public string Speed
+		{
+			get
+			{
+				Process stty = Process.Start(new ProcessStartInfo("stty", "-F " + Port + " speed") { UseShellExecute = false, RedirectStandardOutput = true });
+				string speed = stty.StandardOutput.ReadToEnd().Trim();
+				stty.WaitForExit();
+				return speed;
+			}
+		}
+
+		[DllImport("libc")]
+		static extern int readlink(string path, byte[] buf, int size);
+
+		static string LinkTarget(string path)
+		{
+			byte[] buf = new byte[256];
+			int n = readlink(path, buf, buf.Length);
+			return n < 0 ? null : Encoding.ASCII.GetString(buf, 0, n);
+		}
+
+		/// <summary>Whether this process (the driver in the server) holds the port open.</summary>
+		public bool PortOpen
+		{
+			get
+			{
+				string port = LinkTarget(Port);
+				foreach (string fd in Directory.GetFiles("/proc/self/fd"))
+					if (LinkTarget(fd) == port) return true;
+				return false;
+			}
 		}
 
 		public void Dispose()

@@ -116,7 +116,7 @@ namespace Radio.Yaesu
         }
         protected virtual void SendCommand(ECatCommand Command, byte Arg0, byte Arg1, byte Arg2, byte Arg3)
         {
-            byte[] Data = new byte[5] { (byte)Command, Arg0, Arg1, Arg2, Arg3 };
+            byte[] Data = new byte[5] { Arg0, Arg1, Arg2, Arg3, (byte)Command };
             COM.Write(Data, 0, 5);
             Thread.Sleep(100);
         }

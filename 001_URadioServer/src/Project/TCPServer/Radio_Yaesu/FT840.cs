@@ -187,7 +187,7 @@ namespace Radio.Yaesu
 				}
 				if (AvailableModesChanged != null)
 				{
-					AvailableModesChanged(this, new AvailableModesChangedEventArgs(AvailableFilters, AvailableModes));
+					AvailableModesChanged(this, new AvailableModesChangedEventArgs(AvailableModes, AvailableFilters));
 				}
 			}
 

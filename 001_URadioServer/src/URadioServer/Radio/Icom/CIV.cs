@@ -201,6 +201,7 @@ namespace Radio.Icom
                     if (!_ModeFiltersDetected || AvailableModes.Length == 0)
                     {
                         URadioServer.Logger.LogA("Icom CI-V: Detecting supported modes...");
+                        byte TunedMode = _Mode, TunedFilter = _Filter;
                         List<byte> Filters = new List<byte>();
                         Capabilities.Modes.Clear();
                         foreach (byte Checkmode in KnownModes.Keys)
@@ -236,7 +237,7 @@ namespace Radio.Icom
                             }
                             Capabilities.Filters.Add(Filter, s);
                         }
-                        SetMode(_Mode, _Filter, false);
+                        SetMode(TunedMode, TunedFilter, false);
                         _ModeFiltersDetected = true;
                     }
                 }
