@@ -58,9 +58,13 @@ namespace URadioServer.Tests
 
 		public T Ui<T>(Func<T> f) { return (T)Form.Invoke(f); }
 
+		/// <summary>Clicks the button once it can be clicked: PerformClick ignores a disabled button, and a dialog that
+		/// shows a message box may enable its buttons again only after the box is answered.</summary>
 		public void Click(Control parent, string button)
 		{
-			Form.BeginInvoke(new MethodInvoker(((Button)Find(parent, button)).PerformClick));
+			var b = (Button)Find(parent, button);
+			WaitUi(() => b.CanSelect);
+			Form.BeginInvoke(new MethodInvoker(b.PerformClick));
 		}
 
 		public static Control Find(Control parent, string name) { return parent.Controls.Find(name, true)[0]; }
