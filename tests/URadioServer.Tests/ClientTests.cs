@@ -19,9 +19,7 @@ namespace URadioServer.Tests
 
 		static XmlClient Gtc(Node node, string session)
 		{
-			XmlClient c = Xml(node, "<GTC><SID>" + session + "</SID><PROTO>3</PROTO></GTC>");
-			c.ReadUntil("USERS", "<This />"); // in the list: added to the receiver
-			return c;
+			return XmlClient.Login(node.Port, session);
 		}
 
 		static Gt4Client Flash(Node node, string session)

@@ -10,10 +10,7 @@ namespace URadioServer.Tests
 	{
 		static XmlClient Alice(Node node)
 		{
-			var client = new XmlClient(node.Port);
-			client.Send("<GTC><SID>alice1</SID><PROTO>3</PROTO></GTC>");
-			client.ReadUntil("USERS");
-			return client;
+			return XmlClient.Login(node.Port, "alice1");
 		}
 
 		static PmlElement Cci(Node node, params string[] words)

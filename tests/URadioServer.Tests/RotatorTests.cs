@@ -21,10 +21,7 @@ namespace URadioServer.Tests
 		/// <summary>A GTC client, returned once it is among the receiver's users.</summary>
 		static XmlClient Login(Node node, string sid = "alice1")
 		{
-			var c = new XmlClient(node.Port);
-			c.Send("<GTC><SID>" + sid + "</SID><PROTO>3</PROTO></GTC>");
-			See(c, "USERS", "<This />");
-			return c;
+			return XmlClient.Login(node.Port, sid);
 		}
 
 		static void Turn(XmlClient c, string value)

@@ -20,6 +20,15 @@ namespace URadioServer.Tests
 			_stream = _tcp.GetStream();
 		}
 
+		/// <summary>A protocol 3 (GTC) session, returned once the user is in the receiver's user list.</summary>
+		public static XmlClient Login(int port, string session)
+		{
+			var c = new XmlClient(port);
+			c.Send("<GTC><SID>" + session + "</SID><PROTO>3</PROTO></GTC>");
+			c.ReadUntil("USERS", "<This />");
+			return c;
+		}
+
 		public void Send(string document)
 		{
 			byte[] data = Encoding.UTF8.GetBytes(document + "\0");
