@@ -122,10 +122,7 @@ namespace URadioServer.Tests
 
 		static XmlClient Login(Node node)
 		{
-			var client = new XmlClient(node.Port);
-			client.Send("<GTC><SID>alice1</SID><PROTO>3</PROTO></GTC>");
-			client.ReadUntil("GETCHT", "Welcome alice");
-			return client;
+			return XmlClient.Login(node.Port, "alice1");
 		}
 
 		/// <summary>A chat command, then a PING whose PONG tells that the command was handled.</summary>

@@ -74,10 +74,7 @@ namespace URadioServer.Tests
 		/// <summary>alice joins as an XML client; returns once she gets the receiver's events.</summary>
 		static XmlClient Login(Node node)
 		{
-			var c = new XmlClient(node.Port);
-			c.Send("<GTC><SID>alice1</SID><PROTO>3</PROTO></GTC>");
-			c.ReadUntil("GETCHT", "Welcome");
-			return c;
+			return XmlClient.Login(node.Port, "alice1");
 		}
 
 		static void Stop(Node node, Pty pty)
