@@ -71,8 +71,6 @@ namespace HubStandIn
 			return _node.CreateChannel(data);
 		}
 
-		public bool Linked { get { return _node != null; } }
-
 		/// <summary>Waits for a message from the node that matches, among all received since the last Start.</summary>
 		public PmlElement WaitMessage(Predicate<PmlElement> match, int timeout)
 		{

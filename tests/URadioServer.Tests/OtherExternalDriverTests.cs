@@ -23,30 +23,30 @@ namespace URadioServer.Tests
 		{
 			public readonly Pty Pty = new Pty();
 			readonly string[] _answers;
-			volatile bool _stop;
+			int _pos;
 			public volatile bool Mute;
 
 			public Device(params string[] answers)
 			{
 				_answers = answers;
-				new Thread(Answer) { IsBackground = true }.Start();
+				Pty.Answer = Answer;
 			}
 
-			void Answer()
+			/// <summary>The replies to the queries written since the last call, in the order they were written.</summary>
+			byte[] Answer(byte[] written)
 			{
-				int pos = 0;
-				while (!_stop)
+				string all = Latin1.GetString(written), reply = "";
+				while (true)
 				{
-					string all = Latin1.GetString(Pty.All);
 					int at = -1, k = 0;
 					for (int i = 0; i < _answers.Length; i += 2)
 					{
-						int j = all.IndexOf(_answers[i], pos, StringComparison.Ordinal);
+						int j = all.IndexOf(_answers[i], _pos, StringComparison.Ordinal);
 						if (j >= 0 && (at < 0 || j < at)) { at = j; k = i; }
 					}
-					if (at < 0) { Thread.Sleep(5); continue; }
-					pos = at + _answers[k].Length;
-					if (!Mute) Pty.Send(Latin1.GetBytes(_answers[k + 1]));
+					if (at < 0) return reply.Length == 0 ? null : Latin1.GetBytes(reply);
+					_pos = at + _answers[k].Length;
+					if (!Mute) reply += _answers[k + 1];
 				}
 			}
 
@@ -59,7 +59,6 @@ namespace URadioServer.Tests
 
 			public void Dispose()
 			{
-				_stop = true;
 				Pty.Dispose();
 			}
 		}
