@@ -223,6 +223,7 @@ namespace HubStandIn
 		/// Console: each line is one PML element as JSON, sent to the node as a call; the reply is printed as JSON.
 		/// "fwd {json}" opens a forwarded client channel with that data and prints what arrives on it;
 		/// "say text" writes a line of text on that channel.
+		/// "upgrade file [file ...]" sends UPGRADE with the contents of those files.
 		/// </summary>
 		public static void Main(string[] args)
 		{
@@ -250,6 +251,13 @@ namespace HubStandIn
 					}
 					else if (line.StartsWith("say "))
 						forwarded.WriteMessage(new PmlString(line.Substring(4)));
+					else if (line.StartsWith("upgrade "))
+					{
+						PmlDictionary files = new PmlDictionary();
+						foreach (string file in line.Substring(8).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+							files.Add(Path.GetFileName(file), new PmlBinary(File.ReadAllBytes(file)));
+						Console.WriteLine("reply: " + PmlJsonWriter.EncodeMessage(hub.Call(new PmlDictionary { { "CMD", "UPGRADE" }, { "Files", files } })));
+					}
 					else
 						Console.WriteLine("reply: " + PmlJsonWriter.EncodeMessage(hub.Call(PmlJsonReader.DecodeMessage(line))));
 				}

@@ -253,7 +253,7 @@ namespace URadioServer.Tests
 					alice.ReadUntil("{'cmd':'availablemodes','modes':[1,2],'filters':[15,50]}");
 					alice.ReadUntil(Chat("* bob: 7.05MHz, Mode B, Filter 2"));
 					alice.ReadUntil("{'cmd':'tune','f':7050000,'m':2,'b':15}");
-					alice.Send("{'cmd':'tune','f':0,'frel':-50}");
+					alice.Send("{'cmd':'tune','frel':-50}");
 					bob.ReadUntil("{'cmd':'tune','f':7049950,");
 					alice.Send("{'cmd':'option','id':2,'value':30}");
 					bob.ReadUntil("{'cmd':'option','id':2,'value':30}");
@@ -273,6 +273,9 @@ namespace URadioServer.Tests
 				alice.ReadUntil(Chat("* bob has left"));
 				alice.Send("{'cmd':'audio','stream':'low'}");
 				alice.ReadUntil("{'cmd':'play','url':'/audio/s/alice1/low'}");
+				node.Hub.Call(new PmlDictionary { { "CMD", "CONF_UPDATE" }, { "Data", new PmlDictionary() }, { "AudioRelayBase", "http://relay.example/" }, { "ForceAudioRelay", 1 } });
+				alice.Send("{'cmd':'audio','stream':'low'}");
+				alice.ReadUntil("{'cmd':'play','url':'http://relay.example/s/alice1/low'}");
 				alice.Send("{'cmd':'globalchat','message':'hello world'}");
 				Assert.NotNull(node.Hub.WaitMessage(m => Node.IsReceiverMessage(m, "GLOBALCHAT") && m.GetChild("MSG").GetChild("UID").ToInt32() == 1001, 10000));
 				alice.Send("{'cmd':'bogus'}");

@@ -125,6 +125,8 @@ namespace URadioServer.Tests
 			using (var n = Start("Radio.Other.dll", "Dummy"))
 			{
 				Tune(n, 60000000, 2, 20, 50000000, 2, 15);
+				Tune(n, 7000000, 0, 0, 7000000, 2, 15);
+				Tune(n, 0, 1, 0, 7000000, 1, 15);
 				Option(n, ReceiverOptions.Attenuator, 1, "Attenuator: On");
 				int s1 = n.Recv("STATUS").GetChild("Radio").GetChild("Signal").ToInt32();
 				Thread.Sleep(500);
@@ -292,11 +294,11 @@ namespace URadioServer.Tests
 		[Fact]
 		public void RX350()
 		{
-			using (var d = new Device("?S\r", "S\u0009\u0000\r"))
+			using (var d = new Device("?S\r", "S0980\r"))
 			using (var n = Start(d, "RX350", "Radio.ComPort"))
 			{
 				Tune(n, 7050000, 4, 3, 7050000, 4, 3);
-				d.Sees("*A\u0000\u006B\u0093\u0010\r*M22\r*W\u001A\r");
+				d.Sees("*A\u0000\u006B\u0093\u0010\r*M22\r*W\u000B\r");
 				Status(n, 153, "Radio.ComPort");
 				Stop(n);
 			}

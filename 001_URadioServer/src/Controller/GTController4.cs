@@ -373,7 +373,7 @@ namespace URadioServer
 					ulong f = 0;
 					if (msg["frel"] == null)
 						f = (ulong)msg["f"];
-					else if (msg["f"] != null)
+					else
 						f = (ulong)((long)Radio.Frequency + (long)msg["frel"]);
 
 					byte m = 0;
@@ -403,7 +403,7 @@ namespace URadioServer
 				case "audio":
 					string quality = (string)msg["stream"] ?? "low";
 					ChatMessage("* Starting audio: " + quality + " quality.");
-					if ((Server.RelayMode != ServerManager.RelayModes.None || msg["relay"] != null) && ((bool)msg["relay"]) && (Server.AudioRelayUrl != null))
+					if ((Server.RelayMode != ServerManager.RelayModes.None || (msg["relay"] != null && (bool)msg["relay"])) && (Server.AudioRelayUrl != null))
 					{
 						SendCommandUnsafe(new PmlDictionary()
 						{

@@ -118,13 +118,13 @@ namespace Radio.Other
 
         public Result SetTuning(ref ulong frequency, ref byte mode, ref byte filter)
         {
-            if (frequency < 1000)
+            if (frequency > 0 && frequency < 1000)
                 frequency = 1000;
             else if (frequency > 50000000)
                 frequency = 50000000;
             if (mode == EM_MODE_B)
                 AvailableFilters = new byte[] { EM_FILTER_2, EM_FILTER_3 };
-            else
+            else if (mode > 0)
             {
                 AvailableFilters = new byte[] { EM_FILTER_1, EM_FILTER_2 };
                 mode = EM_MODE_A;

@@ -8,7 +8,7 @@ namespace Radio.Other
 	/// <summary>
 	/// Ten-Tec RX-350. Binary commands ending in CR: "*A" + frequency in Hz (4 bytes, MSB first),
 	/// "*M" + mode of VFO A and B ('0' AM, '1' USB, '2' LSB, '3' CW, '4' FM), "*W" + filter index,
-	/// "?S" answered by 'S' + S-units + fraction + CR.
+	/// "?S" answered by 'S' + four hex digits (S-meter in 1/256 S-units) + CR.
 	/// </summary>
 	class RX350 : IReceiver, IPluginSettings
 	{
@@ -17,7 +17,7 @@ namespace Radio.Other
 
 		// filter code (bandwidth in kHz) -> index in the radio's filter table
 		private static readonly byte[] _filterCodes = new byte[] { 1, 3, 6, 8 };
-		private static readonly byte[] _filterIndex = new byte[] { 16, 26, 38, 42 };
+		private static readonly byte[] _filterIndex = new byte[] { 24, 11, 1, 0 };
 
 		private SerialPort _comPort;
 		private ReceiverCapabilities _capabilities;
@@ -99,9 +99,11 @@ namespace Radio.Other
 				sendCommand('?', 'S');
 				if (_comPort.ReadByte() != (int)'S')
 					return Result.ERR_Offline;
-				int units = _comPort.ReadByte();
+				char[] hex = new char[4];
+				for (int j = 0; j < hex.Length; j++)
+					hex[j] = (char)_comPort.ReadByte();
 				_comPort.ReadByte();
-				_comPort.ReadByte();
+				int units = Convert.ToInt32(new string(hex), 16) / 256;
 				Signal = (byte)Math.Min(255, units * 255 / 15);
 				SquelchOpen = true;
 				Online = true;
