@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -94,22 +95,29 @@ namespace URadioServer.Tests
 			return new[] { rate, bitrate, (d[i + 3] >> 6) == 3 ? 1 : 2, (version == 3 ? 144000 : 72000) * bitrate / rate + ((d[i + 2] >> 1) & 1) };
 		}
 
-		/// <summary>{sample rate, kbit/s, channels} of the first MP3 frame (of that sample rate, if given) that two more frames follow; null if none.</summary>
-		static int[] Mp3(byte[] d, int rate = 0)
+		/// <summary>Where the first MP3 frame (of that sample rate, if given) starts that two more frames follow; -1 if none.</summary>
+		static int First(byte[] d, int rate = 0)
 		{
 			for (int i = 0; i < d.Length; i++)
 			{
 				int[] f = Header(d, i), g = f == null ? null : Header(d, i + f[3]);
-				if (g != null && Header(d, i + f[3] + g[3]) != null && (rate == 0 || f[0] == rate)) return new[] { f[0], f[1], f[2] };
+				if (g != null && Header(d, i + f[3] + g[3]) != null && (rate == 0 || f[0] == rate)) return i;
 			}
-			return null;
+			return -1;
+		}
+
+		/// <summary>{sample rate, kbit/s, channels} of the frame First finds; null if none.</summary>
+		static int[] Mp3(byte[] d, int rate = 0)
+		{
+			int i = First(d, rate);
+			return i < 0 ? null : Header(d, i).Take(3).ToArray();
 		}
 
 		/// <summary>Decodes the MP3 with the lame program; the loudest sample, 0..1.</summary>
 		static double Peak(byte[] mp3)
 		{
 			string f = Path.GetTempFileName();
-			File.WriteAllBytes(f, mp3);
+			File.WriteAllBytes(f, mp3.Skip(Math.Max(0, First(mp3))).ToArray()); // a stream joined mid-frame can make lame lock onto a false header
 			SoundCard.Run("lame", "--decode --mp3input --quiet -t " + f + " " + f + ".raw");
 			byte[] pcm = File.ReadAllBytes(f + ".raw");
 			File.Delete(f);
