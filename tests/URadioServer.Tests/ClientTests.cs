@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using UCIS.Pml;
 using Xunit;
 
@@ -207,6 +208,9 @@ namespace URadioServer.Tests
 					s.Write(get, 0, get.Length);
 					var head = new StringBuilder();
 					while (!head.ToString().EndsWith("\r\n\r\n")) head.Append((char)s.ReadByte());
+					int active = 0;
+					for (int i = 0; i < 100 && (active = node.Recv(new PmlString("STATUS")).GetChild("ActiveEncoders").ToInt32()) != 1; i++) Thread.Sleep(100);
+					Assert.Equal(1, active);
 					alice.Send("<CHAT>/audiostream 1</CHAT>");
 					alice.ReadUntil("GETCHT", "AudioStream: switched stream");
 					alice.Send("<CHAT>/audiostream 7</CHAT>");

@@ -113,13 +113,14 @@ namespace URadioServer.Tests
 			return _read();
 		}
 
-		/// <summary>Reads messages until one contains all the texts; fails at close or timeout.</summary>
+		/// <summary>Reads messages until one contains all the texts; fails at close, at timeout, or when none has come within 60 s.</summary>
 		public string ReadUntil(params string[] texts)
 		{
+			DateTime deadline = DateTime.UtcNow.AddSeconds(60);
 			string m;
-			while ((m = _read()) != null)
+			while (DateTime.UtcNow < deadline && (m = _read()) != null)
 				if (Array.TrueForAll(texts, t => m.Contains(t.Replace('\'', '"')))) return m;
-			throw new EndOfStreamException("closed before " + string.Join(" ", texts));
+			throw new EndOfStreamException("closed or 60 s passed before " + string.Join(" ", texts));
 		}
 
 		/// <summary>Reads messages until one is the command cmd and matches; returns it decoded.</summary>

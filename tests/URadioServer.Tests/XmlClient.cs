@@ -47,13 +47,14 @@ namespace URadioServer.Tests
 			return x;
 		}
 
-		/// <summary>Reads documents until one has this root element (and, if given, contains the text); fails at close or timeout.</summary>
+		/// <summary>Reads documents until one has this root element (and, if given, contains the text); fails at close, at timeout, or when none has come within 60 s.</summary>
 		public XmlDocument ReadUntil(string root, string contains = null)
 		{
+			DateTime deadline = DateTime.UtcNow.AddSeconds(60);
 			XmlDocument x;
-			while ((x = Read()) != null)
+			while (DateTime.UtcNow < deadline && (x = Read()) != null)
 				if (x.DocumentElement.Name == root && (contains == null || x.OuterXml.Contains(contains))) return x;
-			throw new EndOfStreamException("closed before <" + root + "> " + contains);
+			throw new EndOfStreamException("closed or 60 s passed before <" + root + "> " + contains);
 		}
 
 		public void Dispose()
