@@ -183,6 +183,12 @@ namespace URadioServer.Tests
 				bob.ReadUntil("GETCHT", "* Receiver has been locked by alice");
 				bob.Send("<SETQRG>7070000</SETQRG>");
 				bob.ReadUntil("GETCHT", "* Tune: you can not tune this receiver because it is in use by someone else.");
+				node.Hub.Data["Session.dave1"] = "1004,dave,80,Dublin,1";
+				using (var dave = Gtc(node, "dave1"))
+				{
+					dave.Send("<SETQRG>7070000</SETQRG>");
+					dave.ReadUntil("GETCHT", "* Tune: you can not tune this receiver because it is in use by someone else.");
+				}
 				alice.Send("<CHAT>/unlock</CHAT>");
 				bob.ReadUntil("GETCHT", "* Receiver has been unlocked by alice");
 				bob.Send("<SETQRG>7070000</SETQRG>");
@@ -194,6 +200,8 @@ namespace URadioServer.Tests
 				alice.ReadUntil("GETCHT", "[bob] /admin conf get Server.Port");
 				bob.Send("<CHAT>/option 2 40</CHAT>");
 				alice.ReadUntil("GETCHT", "* bob sets Squelch: 15.7%");
+				bob.Send("<OPTION><ID>2</ID><Rel>-50</Rel></OPTION>");
+				alice.ReadUntil("GETCHT", "* bob sets Squelch: 0%");
 				bob.Send("<CHAT>/audio volume 50</CHAT>");
 				alice.ReadUntil("GETCHT", "[bob] /audio volume 50");
 				alice.Send("<CHAT>/audio downmix 9</CHAT>");

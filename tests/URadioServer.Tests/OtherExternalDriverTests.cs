@@ -25,6 +25,8 @@ namespace URadioServer.Tests
 			readonly string[] _answers;
 			int _pos;
 			public volatile bool Mute;
+			/// <summary>When set, the device sends this many bytes of its reply first and the rest a moment later.</summary>
+			public volatile int Split;
 
 			public Device(params string[] answers)
 			{
@@ -44,7 +46,17 @@ namespace URadioServer.Tests
 						int j = all.IndexOf(_answers[i], _pos, StringComparison.Ordinal);
 						if (j >= 0 && (at < 0 || j < at)) { at = j; k = i; }
 					}
-					if (at < 0) return reply.Length == 0 ? null : Latin1.GetBytes(reply);
+					if (at < 0)
+					{
+						if (reply.Length == 0) return null;
+						if (Split > 0 && reply.Length > Split)
+						{
+							Pty.Send(Latin1.GetBytes(reply.Substring(0, Split)));
+							Thread.Sleep(100);
+							reply = reply.Substring(Split);
+						}
+						return Latin1.GetBytes(reply);
+					}
 					_pos = at + _answers[k].Length;
 					if (!Mute) reply += _answers[k + 1];
 				}
@@ -137,6 +149,22 @@ namespace URadioServer.Tests
 			}
 		}
 
+		/// <summary>Default.Modulation may name one of the radio's own modes; the defaults are set when the receiver starts.</summary>
+		[Fact]
+		public void DefaultsByModeName()
+		{
+			using (var n = Start("Radio.Other.dll", "Dummy", "Default.Frequency", "7100000", "Default.Modulation", "Mode B"))
+			{
+				string tuned = null;
+				for (int i = 0; i < 100 && tuned != "7100000 2"; i++, Thread.Sleep(100))
+				{
+					PmlElement radio = n.Recv("STATUS").GetChild("Radio");
+					tuned = radio.GetChild("Frequency") + " " + radio.GetChild("Mode");
+				}
+				Assert.Equal("7100000 2", tuned);
+			}
+		}
+
 		[Fact]
 		public void AOR7030()
 		{
@@ -146,6 +174,9 @@ namespace URadioServer.Tests
 				Tune(n, 7050000, 5, 6, 7050000, 5, 6);
 				// lock, page 0, address 26: frequency 0x28842E, mode USB (7); address 52: filter 2; SetAll; unlock
 				d.Sees("\u0081\u0050\u0031\u004A\u0032\u0068\u0038\u0064\u0032\u006E\u0030\u0067\u0033\u0044\u0030\u0062\u0024\u0080");
+				// 7050.5 kHz: frequency 0x2884EB
+				Tune(n, 7050500, 5, 6, 7050500, 5, 6);
+				d.Sees("\u0031\u004A\u0032\u0068\u0038\u0064\u003E\u006B");
 				Option(n, ReceiverOptions.AGC, 1, "AGC: On");
 				d.Sees("\u0081\u0030\u0050\u0033\u0042\u0030\u0062\u0024\u0080");
 				Status(n, 100, "Radio.AOR.ComPort");
@@ -216,7 +247,7 @@ namespace URadioServer.Tests
 		[Fact]
 		public void SDR1000()
 		{
-			using (var d = new Device("SM;", "SM0120;"))
+			using (var d = new Device("SM;", "SM0120;") { Split = 3 })
 			using (var n = Start(d, "SDR1000", "Radio.Other.SDR1000.ComPort"))
 			{
 				Tune(n, 7050000, 4, 20, 7050000, 4, 15);
@@ -233,7 +264,7 @@ namespace URadioServer.Tests
 		[InlineData("TS2000", 145000000)]
 		public void TS480_TS2000(string type, ulong tuned)
 		{
-			using (var d = new Device("SM0;", "SM00010;"))
+			using (var d = new Device("SM0;", "SM00010;") { Split = 3 })
 			using (var n = Start(d, type, "Radio.Other.TS480.ComPort"))
 			{
 				Tune(n, 145000000, 3, 2, tuned, 3, 2);
@@ -560,6 +591,19 @@ namespace URadioServer.Tests
 				State(n, "rtl_fm.state", "mode=wbfm\nfrequency=99900000\nsamplerate=170000\ndevice=0\nrate=22050\n");
 				Status(n, 128, "Radio.External.RTLFM.Path", "Radio.External.RTLFM.Driver");
 				Stop(n);
+			}
+		}
+
+		/// <summary>When rtl_fm can't open its tuner and exits, the receiver goes offline once a listener wants audio.</summary>
+		[Fact]
+		public void RTL_FMWithoutItsTunerGoesOffline()
+		{
+			using (var n = Start("Radio.External.dll", "RTL_FM", "Radio.External.RTLFM.Path", Bin("rtl_fm"), "Radio.External.RTLFM.Driver", "1"))
+			using (var c = n.Connect())
+			{
+				byte[] get = Encoding.ASCII.GetBytes("GET /audio/1/low HTTP/1.0\r\n\r\n");
+				c.GetStream().Write(get, 0, get.Length);
+				Assert.NotNull(n.Hub.WaitMessage(m => IsStatus(m, 13), 10000));
 			}
 		}
 

@@ -69,6 +69,12 @@ namespace URadioServer.Tests
 				Turn(c, "90");
 				pty.Expect("W090 030\r\n");
 				See(c, "GETCHT", "Antenna position: 90deg");
+				c.Send("<CHAT>/lock</CHAT>");
+				using (var bob = Login(node, "bob1"))
+				{
+					Turn(bob, "180");
+					See(bob, "GETCHT", "* Rotator: rejected");
+				}
 			}
 		}
 

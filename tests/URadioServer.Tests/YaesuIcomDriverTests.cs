@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using UCIS.Pml;
 using Xunit;
 
@@ -242,6 +243,14 @@ namespace URadioServer.Tests
 					pty.Expect("J4701");
 					pty.Send("I1A0");
 					c.ReadUntil("SIGNAL", ">160<");
+					// a reply that arrives in two pieces, then a cut-off busy reply: the driver reads on
+					pty.Send("I1B");
+					Thread.Sleep(200);
+					pty.Send("0");
+					c.ReadUntil("SIGNAL", ">176<");
+					pty.Send("I0I1B0");
+					pty.Send("I1C0");
+					c.ReadUntil("SIGNAL", ">192<");
 				}
 				Stop(node, pty);
 				pty.Expect("H100");
@@ -272,6 +281,8 @@ namespace URadioServer.Tests
 				{
 					c.Send("<SETATT>1</SETATT>");
 					pty.Expect(B(0xFE, 0xFE, addr, 0xE0, 0x11, 0x20, 0xFD));
+					c.Send("<OPTION><ID>2</ID><Value>50</Value></OPTION>");
+					pty.Expect(B(0xFE, 0xFE, addr, 0xE0, 0x14, 0x03, 0x00, 0x50, 0xFD));
 					pty.Answer = CivRadio(addr, 0x01, 0x50);
 					c.ReadUntil("SIGNAL", ">150<");
 				}

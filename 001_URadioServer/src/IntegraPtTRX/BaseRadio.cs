@@ -407,22 +407,22 @@ namespace URadioServer
             switch (Option)
             {
                 case ReceiverOptions.AGC:
-                    SetRequestA(new FlagChangeRequest(FlagChangeRequest.EType.AGC, ByteToBoolean(ref Value)));
+                    if (!SetRequestA(new FlagChangeRequest(FlagChangeRequest.EType.AGC, ByteToBoolean(ref Value)))) return Result.ERR_Unknown;
                     break;
                 case ReceiverOptions.Attenuator:
-                    SetRequestA(new FlagChangeRequest(FlagChangeRequest.EType.Attenuator, ByteToBoolean(ref Value)));
+                    if (!SetRequestA(new FlagChangeRequest(FlagChangeRequest.EType.Attenuator, ByteToBoolean(ref Value)))) return Result.ERR_Unknown;
                     break;
                 case ReceiverOptions.IfShift:
-                    SetRequestA(new ValueChangeRequest(ValueChangeRequest.EType.IfShift, Value));
+                    if (!SetRequestA(new ValueChangeRequest(ValueChangeRequest.EType.IfShift, Value))) return Result.ERR_Unknown;
                     break;
                 case ReceiverOptions.NoiseBlanker:
-                    SetRequestA(new FlagChangeRequest(FlagChangeRequest.EType.NoiseBlanker, ByteToBoolean(ref Value)));
+                    if (!SetRequestA(new FlagChangeRequest(FlagChangeRequest.EType.NoiseBlanker, ByteToBoolean(ref Value)))) return Result.ERR_Unknown;
                     break;
                 case ReceiverOptions.Squelch:
-                    SetRequestA(new ValueChangeRequest(ValueChangeRequest.EType.Squelch, Value));
+                    if (!SetRequestA(new ValueChangeRequest(ValueChangeRequest.EType.Squelch, Value))) return Result.ERR_Unknown;
                     break;
                 case ReceiverOptions.Volume:
-                    SetRequestA(new ValueChangeRequest(ValueChangeRequest.EType.Volume, Value));
+                    if (!SetRequestA(new ValueChangeRequest(ValueChangeRequest.EType.Volume, Value))) return Result.ERR_Unknown;
                     break;
                 default:
                     return Result.ERR_Func;

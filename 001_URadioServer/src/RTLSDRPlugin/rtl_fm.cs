@@ -160,23 +160,31 @@ namespace Radio.External
 					{
 						using (Process process = Process.Start(RTLFMSetup()))
 						{
-							running = true;
-							using (Stream s = process.StandardOutput.BaseStream)
+							try
 							{
-								byte[] buffer = new byte[2048];
-								while (audio.Enabled && !restart)
+								using (Stream s = process.StandardOutput.BaseStream)
 								{
-									int read = s.Read(buffer, 0, buffer.Length);
-									if (read == 0)
+									byte[] buffer = new byte[2048];
+									while (audio.Enabled && !restart)
 									{
-										break;
+										int read = s.Read(buffer, 0, buffer.Length);
+										if (read == 0)
+										{
+											running = false;
+											Thread.Sleep(500);
+											break;
+										}
+										running = true;
+										audio.HandleData(buffer, read);
 									}
-									audio.HandleData(buffer, read);
 								}
 							}
-							if (!process.HasExited)
+							finally
 							{
-								process.Kill();
+								if (!process.HasExited)
+								{
+									process.Kill();
+								}
 							}
 						}
 					}

@@ -251,7 +251,8 @@ namespace URadioServer
                 byte Mode = 0;
                 string Module = Configuration.GetItem("Default.Modulation", "0");
                 byte.TryParse(Module, out Mode);
-                if (Mode == 0) Mode = (byte)System.Enum.Parse(typeof(EModulation), Module);
+                EModulation Modulation;
+                if (Mode == 0 && System.Enum.TryParse(Module, out Modulation)) Mode = (byte)Modulation;
                 if (Mode == 0)
                 {
                     var pairs = new KeyValuePair<byte, string>[RadioManager.Capabilities.Modes.Count];

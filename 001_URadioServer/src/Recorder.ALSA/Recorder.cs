@@ -140,6 +140,8 @@ namespace Recorder.ALSA {
                 bool errored = false;
                 try {
                     device = OpenDevice();
+                    blockalign = Channels * BitWidth / 8;
+                    buffer = new byte[FramesWanted * blockalign];
                     while (Activate && !closing) {
                         int retval;
                         retval=snd_pcm_readi(device, buffer, FramesWanted);

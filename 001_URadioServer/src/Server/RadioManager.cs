@@ -218,7 +218,7 @@ namespace URadioServer
 			if (User.Level < 75)
 				return false;
 			if (_Lock == LockLevel.Admin) return true;
-			return true;
+			return User.ExclusiveLock || User.Level >= 127;
 		}
 		public void SetLockLevel(LockLevel Level)
 		{
@@ -349,6 +349,8 @@ namespace URadioServer
 						Value = 0;
 						return Result.ERR_Func;
 					}
+					if (!CheckAccess(User))
+						return Result.ERR_Locked;
 					if(Value==0)
 					{
 						//disable DRM
@@ -367,6 +369,8 @@ namespace URadioServer
 				case ReceiverOptions.AntennaRotation:
 					if (_ReceiverManager._antennaRotator == null)
 						return Result.ERR_Func;
+					if (!CheckAccess(User))
+						return Result.ERR_Locked;
 					if (_ReceiverManager._antennaRotator.Rotate(Value * 360 / 256))
 					{
 						_Options[(int)Option] = Value;

@@ -65,14 +65,16 @@ namespace Radio.Other
 			try
 			{
 				var reply = _comPort.ReadLine();
-				if( (reply[0] != 'X') && _isOnline )
+				if (reply[0] != 'X')
 				{
-					URadioServer.Logger.LogA("RX340.GetStatus - Wrong response received (" + reply + ")");
+					if (_isOnline)
+						URadioServer.Logger.LogA("RX340.GetStatus - Wrong response received (" + reply + ")");
 					_isOnline = false;
 					return Result.ERR_Offline;
 				}
 				Signal = (byte)Math.Min(255f, byte.Parse(reply.Substring(1))*255f/150f);
 				Online = true;
+				_isOnline = true;
 				return Result.OK;
 			}
 			catch (TimeoutException)

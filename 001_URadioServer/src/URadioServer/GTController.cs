@@ -645,7 +645,7 @@ namespace URadioServer
             }
 
             if (rel)
-                value += Radio.GetOption(option);
+                value = Math.Max(0, Math.Min(255, value + Radio.GetOption(option)));
 
             ChatSendError(option.ToString(), Radio.SetOption(this, option, (byte)value));
         }

@@ -204,7 +204,7 @@ namespace Radio.Other
             SendOperation(EOpCode.PGE, 0x00);
             WriteByte(EOpCode.ADR, 26);
             int tF = 0;
-            tF = (int)((double)(frequency / 1000) * 376.635223 + 0.5d);
+            tF = (int)((double)frequency / 1000 * 376.635223 + 0.5d);
 
             WriteByte(EOpCode.WRD, (byte)((tF >> 16) & 0xFF));
             WriteByte(EOpCode.WRD, (byte)((tF >> 8) & 0xFF));

@@ -196,6 +196,7 @@ namespace Radio.External
 			string[] Values = ExtCallMultiLine(appargs);
 			foreach (string val in Values)
 			{
+				if (val == null) continue;
 				string[] stuffarray = val.Split(new char[] { ':' });
 				if (stuffarray.Length < 2) continue;
 				string stuff2 = stuffarray[1].Trim();
@@ -260,7 +261,7 @@ namespace Radio.External
 		{
 			if (_Online == false) return Result.ERR_Offline;
 
-			_Mode = (EModulation)mode;
+			if (mode > 0) _Mode = (EModulation)mode;
 			if (frequency > 0) _Frequency = frequency / 1000000m;
 			Update(true);
 

@@ -494,13 +494,13 @@ namespace Radio.Icom
 								{
 									case '0':
 										byte flags = 0;
-										flags = byte.Parse(ReadString(2), System.Globalization.NumberStyles.HexNumber);
-										_Busy = (flags & 0x01) != 0;
-										receptOK = true;
+										receptOK = byte.TryParse(ReadString(2), System.Globalization.NumberStyles.HexNumber, null, out flags);
+										if (receptOK) _Busy = (flags & 0x01) != 0;
 										break;
 									case '1':
-										_Signal = byte.Parse(ReadString(2), System.Globalization.NumberStyles.HexNumber);
-										receptOK = true;
+										byte signal;
+										receptOK = byte.TryParse(ReadString(2), System.Globalization.NumberStyles.HexNumber, null, out signal);
+										if (receptOK) _Signal = signal;
 										break;
 									case '2': // AGC
 										receptOK = true;
@@ -552,7 +552,8 @@ namespace Radio.Icom
 				Console.WriteLine("PCR1000: Closing port");
 				lock (COM)
 				{
-					if (_Online) SendCommand("H100");
+					try { if (_Online) SendCommand("H100"); }
+					catch { } // the port is closed below either way
 					COM.Close();
 					_Online = false;
 				}
@@ -619,9 +620,14 @@ namespace Radio.Icom
 
 		private string ReadString(int length)
 		{
-			byte[] buffer = ReadBytes(length);
-			if (buffer == null) return new string((char)0, length);
-			return Encoding.ASCII.GetString(buffer);
+			string read = "";
+			while (read.Length < length)
+			{
+				byte[] buffer = ReadBytes(length - read.Length);
+				if (buffer == null || buffer.Length == 0) return new string((char)0, length);
+				read += Encoding.ASCII.GetString(buffer);
+			}
+			return read;
 		}
 
 		private bool FindString(string SearchFor)

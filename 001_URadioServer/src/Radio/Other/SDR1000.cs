@@ -112,7 +112,7 @@ namespace Radio.Other
                 Thread.Sleep(25);
                 COM.WriteLine("SM");
                 Thread.Sleep(25);
-                COM.Read(Buffer, 0, 7);
+                for (int n = 0; n < 7; ) n += COM.Read(Buffer, n, 7 - n);
 
                 if (Buffer[0] == 'S' && Buffer[1] == 'M' && Buffer[6] == ';')
                 {

@@ -164,13 +164,17 @@ namespace Radio.Other
 			int l;
 			try
 			{
-				l = COM.Read(data, 0, 8);
+				for (l = 0; l < 8; ) l += COM.Read(data, l, 8 - l);
 			}
 			catch (TimeoutException)
 			{
 				Logger.LogA("TS480.GetStatus - Read operation timed out, trying to wake receiver up");
 				Thread.Sleep(4000);
-				COM.WriteLine("PS1");
+				try
+				{
+					COM.WriteLine("PS1");
+				}
+				catch (TimeoutException) { }
 				Thread.Sleep(1000);
 				return Result.ERR_Offline;
 			}

@@ -142,7 +142,8 @@ namespace Radio.Yaesu
 					Logger.LogA(ex);
 					System.Threading.Thread.Sleep(5000);
 				}
-				if (model == Model.FT847) SendCommand(ECatCommand.CatOn);
+				try { if (model == Model.FT847) SendCommand(ECatCommand.CatOn); }
+				catch (Exception) { }
 				Online = false;
 				_Online = false;
 				return Result.ERR_Offline;

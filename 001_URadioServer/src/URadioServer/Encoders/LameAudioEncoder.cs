@@ -125,8 +125,8 @@ namespace URadioServer {
 				if (AcceptInput && !Restart) {
 					AudioEncoderProcess.StandardInput.BaseStream.Write(data, 0, length);
 				}
-			} catch (IOException) {
-				if (LogEntry != null) LogEntry(this, new LogEntryEventArgs("AudioEncoder: IOException in ProcessAudioBlock"));
+			} catch (Exception ex) when (ex is IOException || ex is InvalidOperationException) {
+				if (LogEntry != null) LogEntry(this, new LogEntryEventArgs("AudioEncoder: " + ex.GetType().Name + " in ProcessAudioBlock"));
 				AcceptInput = false;
 			}
 		}
@@ -151,6 +151,7 @@ namespace URadioServer {
 					PrevAcceptedInput = false;
 
 					AcceptInput = true;
+					if (Restart) AudioEncoderProcess.StandardInput.Close(); //reconfigured while starting: restart at once
 					SendData(null, 0);
 
 					byte[] buffer = new byte[4096];

@@ -410,7 +410,7 @@ namespace Radio.Icom
         private bool SetLevel(byte SubCommand, byte Value)
         {
             byte[] Arguments;
-            if (Value < 100) Arguments = new byte[] { SubCommand, byte.Parse(Value.ToString(), System.Globalization.NumberStyles.HexNumber) };
+            if (Value < 100) Arguments = new byte[] { SubCommand, 0, byte.Parse(Value.ToString(), System.Globalization.NumberStyles.HexNumber) };
             else
             {
                 string s = Value.ToString();

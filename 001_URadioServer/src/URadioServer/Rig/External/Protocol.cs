@@ -278,6 +278,7 @@ namespace Radio.External {
         }
 
         public Result ChangeRadioText() {
+            if (_Writer == null) return Result.ERR_Offline;
             _Writer.WriteLine("TXT CHG");
             return Result.OK;
         }
