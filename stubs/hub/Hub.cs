@@ -229,7 +229,7 @@ namespace HubStandIn
 		{
 			Hub hub = new Hub(args.Length > 0 ? args[0] : "hub.cfg");
 			hub.Start(9393);
-			WebApi.Start(hub, 80);
+			WebApi.Start(hub, 443);
 			Console.WriteLine("hub: listening on 9393, relay peer on " + hub.Get("Relay.Port", "9395"));
 			IPmlChannel forwarded = null;
 			string line;

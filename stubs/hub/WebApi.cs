@@ -1,5 +1,7 @@
-// Stand-in for the DraleTor web API (http://www.radiohub.example/api.php), the sign-in service that the SDR# plug-in's
-// setup dialog asks for the user's nodes. It answers only C=3110&A=mynodes: the password must be the hex SHA1 of
+// Stand-in for the DraleTor web API (https://www.radiohub.example/api.php), the sign-in service that the SDR# plug-in's
+// setup dialog asks for the user's nodes. It serves HTTPS through Mono's HttpListener, which takes the certificate and key
+// of port <port> from ~/.config/.mono/httplistener/<port>.cer and .pvk; .ci/run makes them for www.radiohub.example and
+// has the machine trust the certificate. It answers only C=3110&A=mynodes: the password must be the hex SHA1 of
 // (hex MD5 of the password + salt + login) for an account Account.<login>=<password> in the hub's data file. The reply
 // is "O" and one "<NodeID> <label>" line per node with Node.<NodeID>.Owner=<login> (label: Node.<NodeID>.Label),
 // or "E <error text>".
@@ -15,7 +17,7 @@ namespace HubStandIn
 		public static HttpListener Start(Hub hub, int port)
 		{
 			HttpListener listener = new HttpListener();
-			listener.Prefixes.Add("http://*:" + port + "/");
+			listener.Prefixes.Add("https://*:" + port + "/");
 			listener.Start();
 			listener.BeginGetContext(Serve, new object[] { listener, hub });
 			hub.Print("hub: web API on " + port);

@@ -108,7 +108,7 @@ namespace URadioServer.Tests
 		public void WithoutConfigurationThePanelAssociatesANodeThroughTheWebApi()
 		{
 			using (var host = new SdrHost(associated: false))
-			using (WebApi.Start(host.Node.Hub, 80))
+			using (WebApi.Start(host.Node.Hub, 443))
 			{
 				host.Node.Hub.Data["Account.alice"] = "secret";
 				host.Node.Hub.Data["Node." + Node.NodeID + ".Owner"] = "alice";

@@ -17,7 +17,8 @@ namespace URadioServer.SDRSharp1444Plugin
 
         private void btnAssociateNode_Click(object sender, EventArgs e)
         {
-            new frmSetup().ShowDialog(ParentForm);
+            using (var setup = new frmSetup())
+                setup.ShowDialog(ParentForm);
         }
 
         protected override void OnHandleCreated(EventArgs e)

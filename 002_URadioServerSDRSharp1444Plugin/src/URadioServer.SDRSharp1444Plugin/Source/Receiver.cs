@@ -225,7 +225,7 @@ namespace URadioServer.SDRSharp1444Plugin
                 if (rmode == 2 && filter == 230)
                     filter = 180;
                 if (rmode == 4 || rmode == 5)
-                    if (filter > 16)
+                    if (filter > 15)
                         filter = 15;
                 if (rmode == 1 || rmode == 3 || rmode == 6 || rmode == 7 || rmode == 8)
                     if (filter > 32)

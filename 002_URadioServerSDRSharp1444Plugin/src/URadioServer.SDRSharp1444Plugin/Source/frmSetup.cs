@@ -9,7 +9,7 @@ namespace URadioServer.SDRSharp1444Plugin
 {
     public partial class frmSetup : Form
     {
-        private const string URL_GT_API = "http://www.radiohub.example/api.php";
+        private const string URL_GT_API = "https://www.radiohub.example/api.php";
 
         private struct ReceiverInfo
         {
