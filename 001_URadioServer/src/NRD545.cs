@@ -45,12 +45,10 @@ namespace Radio.Other
 				filter = 50;
 				nr_filter = 0;
 			}
-			SendCommand("B", nr_filter.ToString());
 
 			
 			if (frequency < 100e3 || frequency > 29999999) return Result.ERR_Range;
 			
-			SendCommand("F", frequency.ToString("0000000000"));
 
 			switch (mode)
 			{
@@ -65,6 +63,8 @@ namespace Radio.Other
 				
 				default: return Result.ERR_Range;
 			}
+			SendCommand("B", nr_filter.ToString());
+			SendCommand("F", frequency.ToString("0000000000"));
 			SendCommand("D", nr_mode.ToString());
 
 			_Frequency = frequency;

@@ -88,18 +88,21 @@ namespace URadioServer
                     Console.WriteLine(s);
                 }
 
-                if (_filewriter != null)
+                lock (this)
                 {
-                    _filewriter.WriteLine("[" + DateTime.Now.ToUniversalTime().ToString() + "] " + s);
-                    if (_filewriter.BaseStream.Length > MaxSize)
+                    if (_filewriter != null)
                     {
-                        _filewriter.Flush();
-                        try
+                        _filewriter.WriteLine("[" + DateTime.Now.ToUniversalTime().ToString() + "] " + s);
+                        if (_filewriter.BaseStream.Length > MaxSize)
                         {
-                            File.Copy(_filename, _filename + ".old", true);
+                            _filewriter.Flush();
+                            try
+                            {
+                                File.Copy(_filename, _filename + ".old", true);
+                            }
+                            catch { }
+                            _filewriter.BaseStream.SetLength(0);
                         }
-                        catch { }
-                        _filewriter.BaseStream.SetLength(0);
                     }
                 }
 

@@ -10,6 +10,7 @@ namespace URadioServer
 	{
 		private System.Threading.Timer _pingTimer;
 		private bool _closing;
+		private bool _joined;
 		private int waitPong;
 
 		private RadioManager Radio;
@@ -196,6 +197,7 @@ namespace URadioServer
 				ChatMessage("* Welcome " + UserName);
 				ChatMessage("----------------------");
 				Receiver.BroadcastMessage("* " + UserName + (User.Location != null ? " (" + User.Location + ")" : "") + " has joined");
+				_joined = true;
 
 				Receiver.AddController(this);
 
@@ -451,7 +453,7 @@ namespace URadioServer
 				return;
 			}
 			if (rel)
-				value += Radio.GetOption(option);
+				value = Math.Max(0, Math.Min(255, value + Radio.GetOption(option)));
 
 			ChatSendError(option.ToString(), Radio.SetOption(this, option, (byte)value));
 		}
@@ -517,7 +519,7 @@ namespace URadioServer
 			else
 				Log("Closed control session: " + Reason);
 
-			if (UserName != null && Receiver != null)
+			if (_joined && UserName != null && Receiver != null)
 				Receiver.BroadcastMessage("* " + UserName + " has left");
 
 			try

@@ -458,7 +458,7 @@ namespace URadioServer
             {
                 filter = (byte)this.pFilter;
             }
-            if (frequency == 0)
+            if (frequency == 0 || frequency > int.MaxValue)
             {
                 return Result.ERR_Range;
             }
@@ -474,9 +474,12 @@ namespace URadioServer
             TuneRequest t = new TuneRequest((int)frequency, (EModulation)mode, (EFilter)filter);
             this.ExecuteRequest(t);
             //save the result for a future default request
-            this.pFrequency = (int)frequency;
-            this.pModulation = (EModulation)mode;
-            this.pFilter = (EFilter)filter;
+            if (t.Result == ChangeRequest.EResult.OK)
+            {
+                this.pFrequency = (int)frequency;
+                this.pModulation = (EModulation)mode;
+                this.pFilter = (EFilter)filter;
+            }
 
             if (t.Result == ChangeRequest.EResult.OK)
             {

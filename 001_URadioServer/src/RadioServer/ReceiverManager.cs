@@ -505,7 +505,7 @@ namespace URadioServer
 					BroadcastExtMessageUsers(source, command, context, args);
 					break;
 				case "ANT_ROT":
-					if (_antennaRotator != null) {
+					if (_antennaRotator != null && RadioManager != null) {
 						decimal position;
 						if (decimal.TryParse(args["VALUE"], System.Globalization.NumberStyles.Float, System.Globalization.NumberFormatInfo.InvariantInfo, out position)) {
 							var degreePosition = Math.Max(0, Math.Min(255, (int)(position * 256 / 360)));

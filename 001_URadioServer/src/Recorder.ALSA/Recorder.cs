@@ -103,7 +103,7 @@ namespace Recorder.ALSA {
                     uint Periodsize = 1024;
                     uint Periods = 2;
                     snd_pcm_hw_params_set_periods(Result, psettings, Periods, 0);
-                    snd_pcm_hw_params_set_buffer_size(Result, psettings, (uint)blockalign * Periodsize * Periods);
+                    snd_pcm_hw_params_set_buffer_size(Result, psettings, Periodsize * Periods);
                     CheckError("snd_pcm_hw_params", snd_pcm_hw_params(Result, psettings));
                 } finally {
                     snd_pcm_hw_params_free(psettings);
@@ -176,7 +176,7 @@ namespace Recorder.ALSA {
                     }
                 }
                 // Add a zero-buffer to end the stream
-                if (errored && (device == IntPtr.Zero)) { DataRead(buffer, buffer.Length); }
+                if (errored && (device == IntPtr.Zero)) { Array.Clear(buffer, 0, buffer.Length); DataRead(buffer, buffer.Length); }
                 if (errored) { Thread.Sleep(10000); }
             }
         }

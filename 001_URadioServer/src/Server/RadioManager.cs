@@ -507,7 +507,8 @@ namespace URadioServer
 							byte Signal1 = 0;
 							_Radio.GetStatus(ref Online1, ref SquelchOpen1, ref Signal1);
 							if (Online1 != Online && Frequency == 0)
-								SetTuning(this, 0, 0, 0);
+								lock (_CommandQueue)
+									_CommandQueue.Enqueue(new SetTuningCommand(this, 0, 0, 0));
 							if (Online1 != Online || SquelchOpen1 != SquelchOpen || Signal1 != Signal)
 							{
 								StatusChangedEventArgs args = new StatusChangedEventArgs(Online1, SquelchOpen1, Signal1, Online1 != Online, SquelchOpen1 != SquelchOpen, Signal1 != Signal);

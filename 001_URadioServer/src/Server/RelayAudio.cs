@@ -33,7 +33,10 @@ namespace URadioServer
 					ms.WriteTo(Stream);
 				}
 				if (Stream.ReadByte() != 1)
+				{
+					Stream.Close();
 					return;
+				}
 				Stream.WriteTimeout = 2500;
 				Encoder.AddListener(this);
 			}

@@ -243,7 +243,7 @@ namespace URadioServer
                     Socket.WriteStartDocument();
                     Socket.WriteStartElement("STREAMS");
 
-                    if (Socket is ForwardedXmlSocket && _server.RelayMode == ServerManager.RelayModes.Files)
+                    if (Socket is ForwardedXmlSocket && _server.RelayMode == ServerManager.RelayModes.Files && Receiver.Audio.Encoders != null && Receiver.Audio.Encoders.Length > 0)
                     {
                         // In this case, the string does not matter, the proxy will discard it anyway
                         Socket.WriteElementString("STREAM", Receiver.Audio.Encoders[0].Mountpoint);
@@ -668,7 +668,7 @@ namespace URadioServer
             }
             ChatMessage("* " + Func + ": " + Err + ".");
 
-            if (Protocol < 1)
+            if (Protocol < 2)
                 SendStatusLine();
         }
         private void SendListFile(string Command, string FileName)

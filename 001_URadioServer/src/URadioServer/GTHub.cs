@@ -121,7 +121,7 @@ namespace URadioServer
 			if (_socket.LocalEndPoint.AddressFamily == AddressFamily.InterNetwork)
 			{
 				var addr = ((IPEndPoint)_socket.LocalEndPoint).Address.ToString();
-				if (addr.StartsWith("10.") || addr.StartsWith("172.") || addr.StartsWith("192.168."))
+				if (addr.StartsWith("10.") || (addr.StartsWith("172.") && int.Parse(addr.Split('.')[1]) >= 16 && int.Parse(addr.Split('.')[1]) <= 31) || addr.StartsWith("192.168."))
 				{
 					// address is inside a local network
 					URadioServer.UPnPHelper.IP = addr;
@@ -228,7 +228,6 @@ namespace URadioServer
 		private static ulong BytesProcessedSince(ref ulong since, ulong now)
 		{
 			ulong value=now - since;
-			if (now < since) value += ulong.MaxValue;
 			since = now;
 			return value;
 		}

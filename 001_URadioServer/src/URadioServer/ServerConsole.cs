@@ -30,7 +30,7 @@ namespace URadioServer
             if (Environment.OSVersion.Platform == PlatformID.Unix || Environment.OSVersion.Platform == PlatformID.MacOSX)
             {
                 Console.WriteLine("Starting mono " + System.Reflection.Assembly.GetEntryAssembly().Location);
-                System.Diagnostics.Process.Start("mono", System.Reflection.Assembly.GetEntryAssembly().Location);
+                System.Diagnostics.Process.Start("mono", "\"" + System.Reflection.Assembly.GetEntryAssembly().Location + "\"");
             }
             else
             {

@@ -79,7 +79,7 @@ namespace Radio.Other
         public AOR7030()
         {
             _Capabilities = new ReceiverCapabilities();
-            Capabilities.Bands = new FrequencyRange[] { new FrequencyRange(530000, 3000000000) };
+            Capabilities.Bands = new FrequencyRange[] { new FrequencyRange(530000, 32000000) };
             Capabilities.Modes.Clear();
             Capabilities.Modes.Add(EA_MODE_AM, "AM");
             Capabilities.Modes.Add(EA_MODE_SAM, "SAM");

@@ -83,7 +83,7 @@ namespace Radio.Yaesu
         
         public void Configure(ISettingsCollection Config)
         {
-            COM.PortName = Config.GetItem("Radio.Yaesu.CAT.ComPort", SerialPort.GetPortNames()[0]);
+            COM.PortName = Config.Contains("Radio.Yaesu.CAT.ComPort") ? Config["Radio.Yaesu.CAT.ComPort"] : SerialPort.GetPortNames()[0];
             COM.BaudRate = Int32.Parse(Config.GetItem("Radio.Yaesu.CAT.BaudRate", "4800"));
             COM.DataBits = 8;
             COM.Handshake = Handshake.None;

@@ -264,7 +264,7 @@ namespace Radio.External
 			if (frequency > 0) _Frequency = frequency / 1000000m;
 			Update(true);
 
-			filter = 100;
+			filter = 50;
 			mode = (byte)_Mode;
 
 			frequency = (ulong)(_Frequency * 1000000);

@@ -105,6 +105,7 @@ namespace Radio.Icom
 
 			COM.Open();
 
+			_Closing = false;
 			Worker = new Thread(new ThreadStart(TheLoop));
 			Worker.Start();
 		}
@@ -420,11 +421,12 @@ namespace Radio.Icom
 						SendCommand("GCF0");
 						if (!FindString("G001")) continue;
 						byte[] eeprom = new byte[128];
+						bool eepromComplete = true;
 						for (int addr = 0; addr < eeprom.Length; addr++)
 						{
 							string as_a = addr.ToString("X2");
 							SendCommand("LD0" + as_a + "?");
-							if (!FindString("LD0" + as_a)) break;
+							if (!FindString("LD0" + as_a)) { eepromComplete = false; break; }
 							string hex = ReadString(2);
 							eeprom[addr] = byte.Parse(hex, System.Globalization.NumberStyles.HexNumber);
 						}
@@ -432,7 +434,7 @@ namespace Radio.Icom
 						Logger.LogA("PCR1000 EEPROM data (2): " + BitConverter.ToString(eeprom, 64, 64).Replace("-", ""));
 						string s_data0 = _Configuration.GetItem("Radio.Icom.PCR.EEPROMData", string.Empty);
 						string s_data1 = BitConverter.ToString(eeprom).Replace("-", "");
-						if (string.IsNullOrEmpty(s_data0)) _Configuration["Radio.Icom.PCR.EEPROMData"] = s_data1;
+						if (string.IsNullOrEmpty(s_data0)) { if (eepromComplete) _Configuration["Radio.Icom.PCR.EEPROMData"] = s_data1; }
 						else if (!s_data0.Equals(s_data1, StringComparison.OrdinalIgnoreCase)) Logger.LogA("PCR1000 EEPROM data has changed, possibly corrupt!");
 						SendCommand("H100");
 						continue;
@@ -536,7 +538,7 @@ namespace Radio.Icom
 							}
 							else if (c > 60)
 							{
-								SendCommand("H1?");
+								lock (COM) SendCommand("H1?");
 							}
 						}
 					}
@@ -608,6 +610,7 @@ namespace Radio.Icom
 				COM.BaseStream.EndRead(asyncreadhandle);
 				asyncreadhandle = null;
 			}
+			COM.DiscardInBuffer();
 		}
 
 		private char ReadChar()
@@ -637,7 +640,7 @@ namespace Radio.Icom
 			{
 				char C = ReadChar();
 				if (C == 0xFFFF) return false;
-				if (C != SearchFor[n++]) n = 0;
+				if (C != SearchFor[n++]) n = (C == SearchFor[0]) ? 1 : 0;
 				if (x >= MaxChars) return false;
 				x++;
 			}

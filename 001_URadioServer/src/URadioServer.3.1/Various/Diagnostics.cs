@@ -52,17 +52,20 @@ namespace URadioServer {
 				case "perf":
 					switch (cmd.GetArgument(0)) {
 						case "init":
+							if (perfcnt != null) perfcnt.Close();
 							perfcnt = new PerformanceCounter(cmd.GetArgument(1), cmd.GetArgument(2), cmd.GetArgument(3), true);
 							cmd.Return(perfcnt.NextValue().ToString());
 							return;
 						case "get":
+							if (perfcnt == null) return;
 							cmd.Return(perfcnt.NextValue().ToString());
 							return;
 						case "getraw":
+							if (perfcnt == null) return;
 							cmd.Return(perfcnt.RawValue.ToString());
 							return;
 						case "close":
-							perfcnt.Close();
+							if (perfcnt != null) perfcnt.Close();
 							return;
 						case "categories":
 							List<string> groups = new List<string>();

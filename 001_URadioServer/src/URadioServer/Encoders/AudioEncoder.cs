@@ -193,7 +193,7 @@ namespace URadioServer {
 		public virtual void Close() {
 			Recorder.Remove(this);
 
-			foreach (IStreamTarget Client in Listeners) {
+			foreach (IStreamTarget Client in ListenersArray) {
 				try {
 					Client.Close();
 				} catch { }

@@ -78,7 +78,7 @@ namespace Radio.Other
 				, URadioServer.Radio.ReceiverOptions.Attenuator
 				, URadioServer.Radio.ReceiverOptions.Squelch
 			};
-			Capabilities.Bands = new URadioServer.Radio.FrequencyRange[] { new URadioServer.Radio.FrequencyRange(30000, 60000000) };
+			Capabilities.Bands = new URadioServer.Radio.FrequencyRange[] { new URadioServer.Radio.FrequencyRange(100000, 29999999) };
 			Capabilities.Modes.Clear();
 			Capabilities.Modes.Add(1, "AM");
 			Capabilities.Modes.Add(3, "FM");
@@ -136,6 +136,7 @@ namespace Radio.Other
 			SendCommand("H0");
 			COM.Close();
 			COM.Dispose();
+			COM = new SerialPort();
 		}
 		
 		protected void SendCommand(params String[] Command)
@@ -390,6 +391,7 @@ namespace Radio.Other
 			SendCommand("H0");
 			port.Close();
 			port.Dispose();
+			port = new SerialPort();
 		}
 
 		protected void SendCommand(params String[] Command)
@@ -434,12 +436,10 @@ namespace Radio.Other
 				filter = 230;
 				bandwidthIndex = 3;
 			}
-			SendCommand("B", bandwidthIndex.ToString());
 			if (frequency < 100000 || frequency > 29999999)
 			{
 				return URadioServer.Radio.Result.ERR_Range;
 			}
-			SendCommand("F", frequency.ToString("00000000"));
 			Byte modeIndex;
 			switch (mode)
 			{
@@ -467,6 +467,8 @@ namespace Radio.Other
 				default:
 					return URadioServer.Radio.Result.ERR_Range;
 			}
+			SendCommand("B", bandwidthIndex.ToString());
+			SendCommand("F", frequency.ToString("00000000"));
 			SendCommand("D", modeIndex.ToString());
 			_Frequency = frequency;
 			_Mode = mode;

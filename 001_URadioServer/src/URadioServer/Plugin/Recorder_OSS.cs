@@ -121,6 +121,7 @@ namespace Recorder.OSS
 					URadioServer.Logger.LogA("Recorder.OSS.CaptureSub Starting capture");
 					if (!OpenDevice())
 					{
+						Array.Clear(buffer, 0, buffer.Length);
 						DataRead(buffer, buffer.Length);
 						Thread.Sleep(30000);
 						continue;

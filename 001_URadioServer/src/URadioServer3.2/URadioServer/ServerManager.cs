@@ -359,6 +359,8 @@ namespace URadioServer
                     {
                         uint unid = Request.GetChild("ID").ToUInt32();
                         ReceiverManager receiver = GetReceiver(unid);
+                        if (receiver == null)
+                            return null;
                         return receiver.PmlCall(Request.GetChild("MSG"));
                     }
 
@@ -371,6 +373,8 @@ namespace URadioServer
                 case "BANDGUIDE":
                 case "SAVEBANDGUIDE":
                     {
+                        if (Receivers.Count == 0)
+                            return null;
                         var receiver = Receivers[0];
                         return receiver.PmlCall(Request);
                     }

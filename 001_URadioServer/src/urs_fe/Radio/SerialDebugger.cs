@@ -17,6 +17,10 @@ namespace URadioServer
                     cmd.Return(SerialPort.GetPortNames());
                     break;
                 case "init":
+                    if(!attached && port!=null)
+                    {
+                        port.Dispose();
+                    }
                     attached = false;
                     port = new SerialPort();
                     port.WriteTimeout=1000;
@@ -24,6 +28,10 @@ namespace URadioServer
                     cmd.Return();
                     break;
                 case "attach":
+                    if(!attached && port!=null)
+                    {
+                        port.Dispose();
+                    }
                     port=((Radio.IHasSerialPort)server.Receivers[int.Parse(cmd.GetArgument(0))].RadioManager.Radio).SerialPort;
                     attached=true;
                     cmd.Return();

@@ -81,11 +81,11 @@ namespace Radio.Other
 
 		public void Open()
 		{
-			_comPort = new SerialPort();
-			if (_comPort.IsOpen)
+			if (_comPort != null && _comPort.IsOpen)
 			{
 				_comPort.Close();
 			}
+			_comPort = new SerialPort();
 			_comPort.PortName = _configuration.GetItem("Radio.ComPort", "");
 			_comPort.BaudRate = 1200;
 			_comPort.DataBits = 8;

@@ -72,6 +72,11 @@ namespace URadioServer
             }
             catch
             {
+                if (_TCPClient != null && !_TCPClient.Connected)
+                {
+                    _TCPClient.Close();
+                    _TCPClient = null;
+                }
                 return false;
             } 
         }
