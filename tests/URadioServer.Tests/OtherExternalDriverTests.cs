@@ -22,7 +22,8 @@ namespace URadioServer.Tests
 		sealed class Device : IDisposable
 		{
 			public readonly Pty Pty = new Pty();
-			readonly string[] _answers;
+			/// <summary>Query, reply, query, reply...; a test may change a reply while the device runs.</summary>
+			public readonly string[] Answers;
 			int _pos;
 			public volatile bool Mute;
 			/// <summary>When set, the device sends this many bytes of its reply first and the rest a moment later.</summary>
@@ -30,7 +31,7 @@ namespace URadioServer.Tests
 
 			public Device(params string[] answers)
 			{
-				_answers = answers;
+				Answers = answers;
 				Pty.Answer = Answer;
 			}
 
@@ -41,9 +42,9 @@ namespace URadioServer.Tests
 				while (true)
 				{
 					int at = -1, k = 0;
-					for (int i = 0; i < _answers.Length; i += 2)
+					for (int i = 0; i < Answers.Length; i += 2)
 					{
-						int j = all.IndexOf(_answers[i], _pos, StringComparison.Ordinal);
+						int j = all.IndexOf(Answers[i], _pos, StringComparison.Ordinal);
 						if (j >= 0 && (at < 0 || j < at)) { at = j; k = i; }
 					}
 					if (at < 0)
@@ -57,8 +58,8 @@ namespace URadioServer.Tests
 						}
 						return Latin1.GetBytes(reply);
 					}
-					_pos = at + _answers[k].Length;
-					if (!Mute) reply += _answers[k + 1];
+					_pos = at + Answers[k].Length;
+					if (!Mute) reply += Answers[k + 1];
 				}
 			}
 
@@ -318,6 +319,15 @@ namespace URadioServer.Tests
 				Option(n, ReceiverOptions.Attenuator, 1, "Attenuator: On");
 				d.Sees("$1\rK3\r");
 				Status(n, 127, "Radio.Other.RX340.ComPort", "Radio.Other.RX340.Baudrate", "Radio.Other.RX340.Address");
+				// silent, back, then answering with something else: offline, online, offline
+				PmlElement online = n.Hub.WaitMessage(m => IsStatus(m, 1), 0);
+				d.Mute = true;
+				PmlElement offline = n.Hub.WaitMessage(m => IsStatus(m, 13), 10000);
+				Assert.NotNull(offline);
+				d.Mute = false;
+				Assert.NotNull(n.Hub.WaitMessage(m => IsStatus(m, 1) && m != online, 20000));
+				d.Answers[1] = "E\r";
+				Assert.NotNull(n.Hub.WaitMessage(m => IsStatus(m, 13) && m != offline, 20000));
 				Stop(n);
 			}
 		}
@@ -560,10 +570,13 @@ namespace URadioServer.Tests
 		{
 			using (var n = Start("Radio.External.dll", "V4L2", "Radio.External.V4L.Path", Bin("v4lctl")))
 			{
-				Tune(n, 99912345, 2, 0, 99912375, 2, 100);
+				Tune(n, 99912345, 2, 0, 99912375, 2, 50);
 				State(n, "v4lctl.state", "device=/dev/radio0\nfreq=99.912375\naudio=stereo\n");
+				// mode 0 keeps the mode, and with it the radio device
+				Tune(n, 99900000, 0, 0, 99900000, 2, 50);
+				State(n, "v4lctl.state", "device=/dev/radio0\nfreq=99.900000\naudio=stereo\n");
 				Option(n, ReceiverOptions.StereoMono, 0, "Stereo/Mono: Mono");
-				State(n, "v4lctl.state", "freq=99.912375\naudio=mono\n");
+				State(n, "v4lctl.state", "freq=99.900000\naudio=mono\n");
 				Status(n, 191, "Radio.External.V4L.Path", "Radio.External.V4L.RadioDevice", "Radio.External.V4L.VideoDevice");
 				Stop(n);
 			}

@@ -257,6 +257,20 @@ namespace URadioServer.Tests
 			}
 		}
 
+		/// <summary>A PCR whose port goes away (the cable is pulled) takes the receiver offline, and the server goes on.</summary>
+		[Fact]
+		public void PcrPortLost()
+		{
+			var pty = new Pty { Answer = PcrRadio };
+			using (var node = Start(pty, "Radio.Icom.dll", "PCR1000", Pcr, "38400"))
+			{
+				pty.Expect("G301");
+				pty.Dispose();
+				Assert.NotNull(node.Hub.WaitMessage(m => Node.IsReceiverMessage(m, "Status") && m.GetChild("MSG").GetChild("Status").ToInt32() == 13, 20000));
+				Assert.NotNull(node.Recv(new PmlString("STATUS")).GetChild("Radio"));
+			}
+		}
+
 		[Theory]
 		[InlineData("CIV", 0x58, "19200", true)]
 		[InlineData("IC756P3", 0x6e, "19200", false)]
