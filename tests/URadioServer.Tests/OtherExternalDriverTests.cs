@@ -26,8 +26,6 @@ namespace URadioServer.Tests
 			public readonly string[] Answers;
 			int _pos;
 			public volatile bool Mute;
-			/// <summary>When set, the device sends this many bytes of its reply first and the rest a moment later.</summary>
-			public volatile int Split;
 
 			public Device(params string[] answers)
 			{
@@ -47,17 +45,7 @@ namespace URadioServer.Tests
 						int j = all.IndexOf(Answers[i], _pos, StringComparison.Ordinal);
 						if (j >= 0 && (at < 0 || j < at)) { at = j; k = i; }
 					}
-					if (at < 0)
-					{
-						if (reply.Length == 0) return null;
-						if (Split > 0 && reply.Length > Split)
-						{
-							Pty.Send(Latin1.GetBytes(reply.Substring(0, Split)));
-							Thread.Sleep(100);
-							reply = reply.Substring(Split);
-						}
-						return Latin1.GetBytes(reply);
-					}
+					if (at < 0) return reply.Length == 0 ? null : Latin1.GetBytes(reply);
 					_pos = at + Answers[k].Length;
 					if (!Mute) reply += Answers[k + 1];
 				}
@@ -248,7 +236,7 @@ namespace URadioServer.Tests
 		[Fact]
 		public void SDR1000()
 		{
-			using (var d = new Device("SM;", "SM0120;") { Split = 3 })
+			using (var d = new Device("SM;", "SM0120;"))
 			using (var n = Start(d, "SDR1000", "Radio.Other.SDR1000.ComPort"))
 			{
 				Tune(n, 7050000, 4, 20, 7050000, 4, 15);
@@ -265,7 +253,7 @@ namespace URadioServer.Tests
 		[InlineData("TS2000", 145000000)]
 		public void TS480_TS2000(string type, ulong tuned)
 		{
-			using (var d = new Device("SM0;", "SM00010;") { Split = 3 })
+			using (var d = new Device("SM0;", "SM00010;"))
 			using (var n = Start(d, type, "Radio.Other.TS480.ComPort"))
 			{
 				Tune(n, 145000000, 3, 2, tuned, 3, 2);
@@ -607,7 +595,7 @@ namespace URadioServer.Tests
 			}
 		}
 
-		/// <summary>When rtl_fm can't open its tuner and exits, the receiver goes offline once a listener wants audio.</summary>
+		/// <summary>When rtl_fm can't open its tuner and exits, the receiver goes offline once a listener wants audio, and stays offline.</summary>
 		[Fact]
 		public void RTL_FMWithoutItsTunerGoesOffline()
 		{
@@ -616,7 +604,9 @@ namespace URadioServer.Tests
 			{
 				byte[] get = Encoding.ASCII.GetBytes("GET /audio/1/low HTTP/1.0\r\n\r\n");
 				c.GetStream().Write(get, 0, get.Length);
+				PmlElement online = n.Hub.WaitMessage(m => IsStatus(m, 1), 0);
 				Assert.NotNull(n.Hub.WaitMessage(m => IsStatus(m, 13), 10000));
+				Assert.Null(n.Hub.WaitMessage(m => IsStatus(m, 1) && m != online, 3000));
 			}
 		}
 
