@@ -71,6 +71,9 @@ namespace URadioServer.Tests
 		{
 			using (var node = new Node(process: true).Online())
 			{
+				// upgrade once the receiver has started (its first tuning is logged): a restart in the middle of the start
+				// sometimes leaves Mono hanging in Environment.Exit while the starting receiver's threads come up
+				Assert.NotNull(node.Hub.WaitMessage(m => Node.IsReceiverMessage(m, "LOG") && m.GetChild("MSG").GetChild("Message").ToString().StartsWith("* RadioManager:"), 20000));
 				Assert.Equal(-1, node.Hub.Call(new PmlDictionary { { "CMD", "UPGRADE" }, { "Files", new PmlDictionary() } }).ToInt32());
 				string name = "upgrade-" + Guid.NewGuid().ToString("N") + ".txt";
 				string path = Path.Combine(Path.GetDirectoryName(Node.ProgramPath), name);
