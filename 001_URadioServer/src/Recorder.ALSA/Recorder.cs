@@ -99,7 +99,6 @@ namespace Recorder.ALSA {
                         Logger.Log("Recorder.ALSA.OpenDevice: Actual number of channels is " + Channels_t.ToString());
                     }
                     Channels = (int)Channels_t;
-                    int blockalign = Channels * BitWidth / 8;
                     uint Periodsize = 1024;
                     uint Periods = 2;
                     snd_pcm_hw_params_set_periods(Result, psettings, Periods, 0);

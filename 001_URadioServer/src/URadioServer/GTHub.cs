@@ -121,7 +121,8 @@ namespace URadioServer
 			if (_socket.LocalEndPoint.AddressFamily == AddressFamily.InterNetwork)
 			{
 				var addr = ((IPEndPoint)_socket.LocalEndPoint).Address.ToString();
-				if (addr.StartsWith("10.") || (addr.StartsWith("172.") && int.Parse(addr.Split('.')[1]) >= 16 && int.Parse(addr.Split('.')[1]) <= 31) || addr.StartsWith("192.168."))
+				int second = int.Parse(addr.Split('.')[1]);
+				if (addr.StartsWith("10.") || (addr.StartsWith("172.") && second >= 16 && second <= 31) || addr.StartsWith("192.168."))
 				{
 					// address is inside a local network
 					URadioServer.UPnPHelper.IP = addr;
