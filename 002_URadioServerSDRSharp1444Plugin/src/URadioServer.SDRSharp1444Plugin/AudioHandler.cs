@@ -31,7 +31,6 @@ namespace URadioServer.SDRSharp1444Plugin
         
         private float volume = 100000.0f;
         public AudioHandler()
-            : base()
         {
             Channels = 2;
             dataqueue = new WorkQueue<byte[]>(DataRead);

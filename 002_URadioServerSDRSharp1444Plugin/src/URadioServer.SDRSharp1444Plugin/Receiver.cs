@@ -97,7 +97,7 @@ namespace URadioServer.SDRSharp1444Plugin
                 case ReceiverOptions.Squelch: //Squelch level
                     control.SquelchEnabled = (Value != 0);
                     control.SquelchThreshold = (Value * 100 / 255);
-                    rsquelch = (Value);
+                    rsquelch = Value;
                     return Result.OK;
 
                 case ReceiverOptions.CWOffset: //Cw Offset

@@ -87,7 +87,7 @@ namespace URadioServer.SDRSharp1444Plugin
             WebClient wc = (WebClient)e.UserState;
             if (!IsDisposed && IsHandleCreated)
             {
-                Invoke(((MethodInvoker)(() =>
+                Invoke((MethodInvoker)(() =>
                 {
                     lstNodes.Items.Clear();
                     string response = e.Error == null ? e.Result : null;
@@ -117,7 +117,7 @@ namespace URadioServer.SDRSharp1444Plugin
                         MessageBox.Show(this, "Server error: " + response.Substring(2));
                     }
                     grpLogin.Enabled = true;
-                })));
+                }));
             }
             wc.Dispose();
         }
