@@ -164,20 +164,20 @@ namespace Radio.Other
 
         public Result SetTuning(ref ulong frequency, ref byte mode, ref byte filter)
         {
-            byte tQae = cmode;
-            byte tS1s = cfilter;
+            byte tMode = cmode;
+            byte tFilter = cfilter;
 
             if (frequency == 0) frequency = cfrequency;
 
             switch (filter)
             {
-                case EA_BW_2_1k: tS1s = 1; break;
-                case EA_BW_4_9k: tS1s = 2; break;
-                case EA_BW_6_1k: tS1s = 3; break;
-                case EA_BW_9_5k: tS1s = 4; break;
+                case EA_BW_2_1k: tFilter = 1; break;
+                case EA_BW_4_9k: tFilter = 2; break;
+                case EA_BW_6_1k: tFilter = 3; break;
+                case EA_BW_9_5k: tFilter = 4; break;
                 case 0x00: break;
                 default:
-                    tS1s = 4;
+                    tFilter = 4;
                     filter = EA_BW_9_5k;
                     break;
             }
@@ -185,15 +185,15 @@ namespace Radio.Other
 
             switch ((EModulation)mode)
             {
-                case EModulation.CW: tQae = 5; break;
-                case EModulation.USB: tQae = 7; break;
-                case EModulation.LSB: tQae = 6; break;
-                case EModulation.AM: tQae = 1; break;
-                case EModulation.NFM: tQae = 3; break;
-                case EModulation.WFM: tQae = 2; break;
+                case EModulation.CW: tMode = 5; break;
+                case EModulation.USB: tMode = 7; break;
+                case EModulation.LSB: tMode = 6; break;
+                case EModulation.AM: tMode = 1; break;
+                case EModulation.NFM: tMode = 3; break;
+                case EModulation.WFM: tMode = 2; break;
                 case (EModulation)0x00: break;
                 default:
-                    tQae = 1;
+                    tMode = 1;
                     mode = 1;
                     break;
             }
@@ -203,23 +203,22 @@ namespace Radio.Other
 
             SendOperation(EOpCode.PGE, 0x00);
             WriteByte(EOpCode.ADR, 26);
-            int tF = 0;
-            tF = (int)((double)frequency / 1000 * 376.635223 + 0.5d);
+            int tF = (int)((double)frequency / 1000 * 376.635223 + 0.5d);
 
             WriteByte(EOpCode.WRD, (byte)((tF >> 16) & 0xFF));
             WriteByte(EOpCode.WRD, (byte)((tF >> 8) & 0xFF));
             WriteByte(EOpCode.WRD, (byte)((tF >> 0) & 0xFF));
-            WriteByte(EOpCode.WRD, tQae);
+            WriteByte(EOpCode.WRD, tMode);
             WriteByte(EOpCode.ADR, 52);
-            WriteByte(EOpCode.WRD, tS1s);
+            WriteByte(EOpCode.WRD, tFilter);
 
 
             ExecuteRoutine(ERoutine.SetAll);
 
             SetLock(false);
 
-            cmode = tQae;
-            cfilter = tS1s;
+            cmode = tMode;
+            cfilter = tFilter;
             cfrequency = frequency;
 
             return Result.OK;
