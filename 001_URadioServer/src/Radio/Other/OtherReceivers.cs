@@ -26,17 +26,17 @@ namespace Radio.Other
 		protected Byte _Filter;
 
 		#region Receiver interface implementation
-		private EventHandler<URadioServer.Radio.AvailableModesChangedEventArgs> ed;
+		private EventHandler<URadioServer.Radio.AvailableModesChangedEventArgs> _AvailableModesChanged;
 		public event EventHandler<URadioServer.Radio.AvailableModesChangedEventArgs> AvailableModesChanged
 		{
-			add { ed += value; }
-			remove { ed -= value; }
+			add { _AvailableModesChanged += value; }
+			remove { _AvailableModesChanged -= value; }
 		}
-		private EventHandler<URadioServer.Radio.RadioTextChangedEventArgs> ee;
+		private EventHandler<URadioServer.Radio.RadioTextChangedEventArgs> _RadioTextChanged;
 		public event EventHandler<URadioServer.Radio.RadioTextChangedEventArgs> RadioTextChanged
 		{
-			add { ee += value; }
-			remove { ee -= value; }
+			add { _RadioTextChanged += value; }
+			remove { _RadioTextChanged -= value; }
 		}
 
 		public byte[] AvailableFilters
@@ -160,30 +160,30 @@ namespace Radio.Other
 			{
 				filter = _Filter;
 			}			
-			Byte filterIndex = 0;
 			Byte modeIndex = 0;
+			Byte bandwidthIndex = 0;
 			
 			if (filter < 15)
 			{
-				modeIndex = 2;
+				bandwidthIndex = 2;
 				filter = 6;
 			}
 			else if (filter < 50)
 			{
-				modeIndex = 1;
+				bandwidthIndex = 1;
 				filter = 15;
 			}
 			else if (filter < 230)
 			{
 				filter = 50;
-				modeIndex = 0;
+				bandwidthIndex = 0;
 			}
 			else
 			{
 				filter = 230;
-				modeIndex = 3;
+				bandwidthIndex = 3;
 			}
-			SendCommand("B", modeIndex.ToString());
+			SendCommand("B", bandwidthIndex.ToString());
 			if (frequency < 100000 || frequency > 29999999)
 			{
 				return URadioServer.Radio.Result.ERR_Range;
@@ -192,31 +192,31 @@ namespace Radio.Other
 			switch (mode)
 			{
 				case (Byte)URadioServer.Radio.EModulation.CW: // CW
-					filterIndex = 1;
+					modeIndex = 1;
 					break;
 				case (Byte)URadioServer.Radio.EModulation.USB: //SSB-U
-					filterIndex = 2;
+					modeIndex = 2;
 					break;
 				case (Byte)URadioServer.Radio.EModulation.LSB: //SSB-L
-					filterIndex = 3;
+					modeIndex = 3;
 					break;
 				case (Byte)URadioServer.Radio.EModulation.AM: //AM
-					filterIndex = 4;
+					modeIndex = 4;
 					break;
 				case (Byte)URadioServer.Radio.EModulation.NFM: //FM
 				case (Byte)URadioServer.Radio.EModulation.WFM:
-					filterIndex = 5;
+					modeIndex = 5;
 					break;
 				case 128: //FSK
-					filterIndex = 0;
+					modeIndex = 0;
 					break;
 				case 129: //FAX
-					filterIndex = 6;
+					modeIndex = 6;
 					break;
 				default:
 					return URadioServer.Radio.Result.ERR_Range;
 			}
-			SendCommand("D", filterIndex.ToString());
+			SendCommand("D", modeIndex.ToString());
 			_Frequency = frequency;
 			_Mode = mode;
 			_Filter = filter;
