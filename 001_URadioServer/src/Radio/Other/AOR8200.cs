@@ -94,41 +94,41 @@ namespace Radio.Other {
 
         public Result SetTuning( ref ulong Frequency, ref byte mode, ref byte filter ) {
             if ( mode != 0 ) {
-                byte M2;
+                byte radioMode;
                 switch ( (EModulation)mode ) {
                     case EModulation.WFM:
-                        M2 = 0;
+                        radioMode = 0;
                         break;
                     case EModulation.NFM:
-                        M2 = 1;
+                        radioMode = 1;
                         break;
                     case EModulation.AM:
                         if (filter > 15)
                         {
-                            M2 = 7; //wide
+                            radioMode = 7; //wide
                         }
                         else if (filter > 3)
                         {
-                            M2 = 2;
+                            radioMode = 2;
                         }
                         else
                         {
-                            M2 = 8; //narrow
+                            radioMode = 8; //narrow
                         }
                         break;
                     case EModulation.USB:
-                        M2 = 3;
+                        radioMode = 3;
                         break;
                     case EModulation.LSB:
-                        M2 = 4;
+                        radioMode = 4;
                         break;
                     case EModulation.CW:
-                        M2 = 5;
+                        radioMode = 5;
                         break;
                     default:
                         return Result.ERR_Range;
                 }
-                COM.WriteLine( "MD" + M2.ToString() );
+                COM.WriteLine( "MD" + radioMode.ToString() );
                 System.Threading.Thread.Sleep( 100 ); //give it a few to settle
             }
             if ( Frequency != 0 ) {

@@ -85,13 +85,13 @@ namespace Radio.Other
         {
             if (mode > 0 && filter > 0)
             {
-                byte aoro8600mode = 0;
+                byte aor8600mode = 0;
                 switch ((EModulation)mode)
                 {
                     case EModulation.WFM:
                         _AvailableFilters = new byte[] { 50 };
                         filter = 50;
-                        aoro8600mode = 0;
+                        aor8600mode = 0;
                         break;
                     case EModulation.NFM:
                         mode = 3;
@@ -99,10 +99,10 @@ namespace Radio.Other
                         switch (filter)
                         {
                             case 6:
-                                aoro8600mode = 6;
+                                aor8600mode = 6;
                                 break;
                             default:
-                                aoro8600mode = 1;
+                                aor8600mode = 1;
                                 break;
                         }
                         break;
@@ -112,41 +112,41 @@ namespace Radio.Other
                         switch (filter)
                         {
                             case 6:
-                                aoro8600mode = 8;
+                                aor8600mode = 8;
                                 break;
                             case 50:
-                                aoro8600mode = 7;
+                                aor8600mode = 7;
                                 break;
                             default:
-                                aoro8600mode = 2;
+                                aor8600mode = 2;
                                 break;
                         }
                         break;
                     case EModulation.USB:
                         _AvailableFilters = new byte[] { 15 };
                         filter = 15;
-                        aoro8600mode = 3;
+                        aor8600mode = 3;
                         break;
                     case EModulation.LSB:
                         _AvailableFilters = new byte[] { 15 };
                         filter = 15;
-                        aoro8600mode = 4;
+                        aor8600mode = 4;
                         break;
                     case EModulation.CW:
                         _AvailableFilters = new byte[] { 15 };
                         filter = 15;
-                        aoro8600mode = 5;
+                        aor8600mode = 5;
                         break;
                     default:
                         mode = 3;
                         filter = 15;
                         _AvailableFilters = new byte[] { 6, 15, 50 };
-                        aoro8600mode = 1;
+                        aor8600mode = 1;
                         break;
                 }
                 if (AvailableModesChanged != null)
                     AvailableModesChanged(this,new AvailableModesChangedEventArgs(_AvailableModes, _AvailableFilters));
-                COM.WriteLine("MD" + aoro8600mode.ToString());
+                COM.WriteLine("MD" + aor8600mode.ToString());
                 Thread.Sleep(100);
             }
             if (frequency > 0)
