@@ -29,7 +29,7 @@ namespace Radio.Other
         {
             _Capabilities = new ReceiverCapabilities();
             Capabilities.Bands = new FrequencyRange[] { 
-                new FrequencyRange(UInt64.Parse("530000"), UInt64.Parse("3000000000"))
+                new FrequencyRange(530000, 3000000000)
             };
             Capabilities.Modes.Clear();
             Capabilities.Modes.Add((byte)EModulation.AM, "AM");
@@ -106,7 +106,7 @@ namespace Radio.Other
 
             if (frequency > 0)
             {
-                frequency = (frequency / (ulong)50) * 50;
+                frequency = (frequency / 50) * 50;
 
                 if (frequency < 150000)
                     frequency = 150000;
