@@ -8,12 +8,11 @@ namespace Radio.Other
 	{
         public URadioServer.UserSetting[] GetSettings()
         {
-            URadioServer.UserSetting[] ret = new URadioServer.UserSetting[] 
+            return new URadioServer.UserSetting[] 
             { 
               URadioServer.UserSetting.NewSelectText("AOR.ComPort", System.IO.Ports.SerialPort.GetPortNames()),
               URadioServer.UserSetting.NewNumeric("AOR.BaudRate", 0, 100000, 4800), 
             };
-            return ret;
         }
 
         byte[] _AvailableFilters;

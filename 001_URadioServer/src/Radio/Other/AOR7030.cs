@@ -21,10 +21,9 @@ namespace Radio.Other
 
         public UserSetting[] GetSettings()
         {
-            UserSetting[] s = {
+            return new UserSetting[] {
                 UserSetting.NewSelectText("Radio.AOR.ComPort", SerialPort.GetPortNames())
             };
-            return s;
         }
         
         enum EOpCode : byte

@@ -16,11 +16,10 @@ namespace Radio.Other
 
         public UserSetting[] GetSettings()
         {
-            UserSetting[] OptionsList = {
+            return new UserSetting[] {
                 UserSetting.NewSelectText("AOR.ComPort", SerialPort.GetPortNames()),
                 UserSetting.NewNumeric("AOR.BaudRate", 0, 100000, 9600)
             };
-            return OptionsList;
         }
 
         private SerialPort COM = new SerialPort();

@@ -10,12 +10,10 @@ namespace Radio.Other {
     {
         public UserSetting[] GetSettings()
         {
-            UserSetting[] items = {
+            return new UserSetting[] {
                 UserSetting.NewSelectText("RadAOR.ComPort", SerialPort.GetPortNames() ),
                 UserSetting.NewSelectText("RadAOR.BaudRate", new string[]{"4800","9600","19200"}, "9600")
             };
-
-            return (items);
         }
 
         event EventHandler<AvailableModesChangedEventArgs> IReceiver.AvailableModesChanged

@@ -15,11 +15,10 @@ namespace Radio.Other
 
         public UserSetting[] GetSettings()
         {
-            var s = new UserSetting[] {
+            return new UserSetting[] {
                 UserSetting.NewSelectText("AOR.ComPort", SerialPort.GetPortNames()),
                 UserSetting.NewNumeric("AOR.BaudRate", 0, 100000, 9600)
             };
-            return s;
         }
 
         private SerialPort COM = new SerialPort();

@@ -47,11 +47,10 @@ namespace Radio.Other
 
         public URadioServer.UserSetting[] GetSettings()
         {
-            URadioServer.UserSetting[] ret = new URadioServer.UserSetting[] { 
+            return new URadioServer.UserSetting[] { 
               URadioServer.UserSetting.NewSelectText("Radio.RFT.EKD500.BaudRate", new string[] { "200", "300", "600", "1200", "2400" }, "2400"),
               URadioServer.UserSetting.NewSelectText("Radio.RFT.EKD500.ComPort", System.IO.Ports.SerialPort.GetPortNames()) 
             };
-            return ret;
         }
 
         public byte[] AvailableFilters

@@ -13,11 +13,9 @@ namespace Radio.Other
 		#region IPluginSettings Members
 		public UserSetting[] GetSettings()
 		{
-			UserSetting[] retval = new UserSetting[] {
+			return new UserSetting[] {
 				UserSetting.NewSelectText("Radio.Other.FT1A.ComPort", System.IO.Ports.SerialPort.GetPortNames()),
 			};
-
-			return retval;
 		}
 		#endregion
 

@@ -55,12 +55,11 @@ namespace Radio.Other
 		#region IPluginSettings interface implementation
 		public URadioServer.UserSetting[] GetSettings()
 		{
-			URadioServer.UserSetting[] l_settings = new URadioServer.UserSetting[]
+			return new URadioServer.UserSetting[]
 			{
 				URadioServer.UserSetting.NewText("Radio.JRC.NRD545.BaudRate", "4800"),
 				URadioServer.UserSetting.NewSelectText("Radio.JRC.NRD545.ComPort", System.IO.Ports.SerialPort.GetPortNames())
 			};
-			return l_settings;
 		}
 		#endregion // IPluginSettings interface implementation
 		
@@ -309,12 +308,11 @@ namespace Radio.Other
 		#region IPluginSettings interface implementation
 		public URadioServer.UserSetting[] GetSettings()
 		{
-			URadioServer.UserSetting[] l_settings = new URadioServer.UserSetting[]
+			return new URadioServer.UserSetting[]
 			{
 				URadioServer.UserSetting.NewText("Radio.JRC.NRD545.BaudRate", "4800"),
 				URadioServer.UserSetting.NewSelectText("Radio.JRC.NRD545.ComPort", System.IO.Ports.SerialPort.GetPortNames())
 			};
-			return l_settings;
 		}
 		#endregion // IPluginSettings interface implementation
 

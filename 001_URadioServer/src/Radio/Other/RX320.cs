@@ -45,10 +45,9 @@ namespace Radio.Other
 		#endregion
 		public UserSetting[] GetSettings()
 		{
-			UserSetting[] retVal = new UserSetting[] { 
+			return new UserSetting[] { 
 														 UserSetting.NewSelectText("Radio.ComPort", System.IO.Ports.SerialPort.GetPortNames())
 													  };
-			return retVal;
 		}
 		public Byte[] AvailableFilters
 		{

@@ -45,12 +45,11 @@ namespace Radio.Other
 
 		public UserSetting[] GetSettings()
 		{
-			var s = new UserSetting[3] {
+			return new UserSetting[3] {
                 UserSetting.NewSelectText("Radio.Other.RX340.ComPort", SerialPort.GetPortNames()),
                 UserSetting.NewNumeric("Radio.Other.RX340.Baudrate", 0, 100000),
                 UserSetting.NewNumeric("Radio.Other.RX340.Address", 0, 128)
             };
-			return s;
 		}
 		public byte[] AvailableFilters { get { return _availableFilters; } }
 		public byte[] AvailableModes { get { return _availableModes; } }

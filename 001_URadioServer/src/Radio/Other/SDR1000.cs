@@ -48,11 +48,10 @@ namespace Radio.Other
 
         public UserSetting[] GetSettings()
         {
-            UserSetting[] OptionsList = {
+            return new UserSetting[] {
                 UserSetting.NewText("Radio.Other.SDR1000.BaudRate", "38400"),
                 UserSetting.NewSelectText("Radio.Other.SDR1000.ComPort", SerialPort.GetPortNames())
             };
-            return OptionsList;
         }
 
         public byte[] AvailableFilters { get { return _AvailableFilters; } }

@@ -28,8 +28,7 @@ namespace Radio.Other
         }
         public UserSetting[] GetSettings()
         {
-            var s = new UserSetting[] { UserSetting.NewSelectText("Radio.Other.TS850.ComPort", SerialPort.GetPortNames()) };
-            return s;
+            return new UserSetting[] { UserSetting.NewSelectText("Radio.Other.TS850.ComPort", SerialPort.GetPortNames()) };
         }
 
         public byte[] AvailableFilters

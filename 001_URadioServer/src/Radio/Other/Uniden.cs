@@ -48,12 +48,11 @@ namespace Radio.Other
 
         public UserSetting[] GetSettings()
         {
-            UserSetting[] settings = new[]
+            return new[]
             {
                 UserSetting.NewSelectText("Radio.Uniden.ComPort",SerialPort.GetPortNames() ) ,
                 UserSetting.NewNumeric("Radio.Uniden.Baudrate", 0,100000)
             };
-            return settings;
         }
 
         public byte[] AvailableFilters
