@@ -16,11 +16,10 @@ namespace Radio.Other
 
         public UserSetting[] GetSettings()
         {
-            UserSetting[] OptionsList = {
+            return new UserSetting[] {
                 UserSetting.NewSelectText("AOR.ComPort", SerialPort.GetPortNames()),
                 UserSetting.NewNumeric("AOR.BaudRate", 0, 100000, 9600)
             };
-            return OptionsList;
         }
 
         private SerialPort COM = new SerialPort();
@@ -29,7 +28,7 @@ namespace Radio.Other
         {
             _Capabilities = new ReceiverCapabilities();
             Capabilities.Bands = new FrequencyRange[] { 
-                new FrequencyRange(UInt64.Parse("530000"), UInt64.Parse("3000000000"))
+                new FrequencyRange(530000, 3000000000)
             };
             Capabilities.Modes.Clear();
             Capabilities.Modes.Add((byte)EModulation.AM, "AM");
@@ -106,7 +105,7 @@ namespace Radio.Other
 
             if (frequency > 0)
             {
-                frequency = (frequency / (ulong)50) * 50;
+                frequency = (frequency / 50) * 50;
 
                 if (frequency < 150000)
                     frequency = 150000;
