@@ -32,26 +32,26 @@ namespace Radio.Icom
         {
             [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] add
             {
-                dt += value;
+                _AvailableModesChanged += value;
             }
             [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] remove
             {
-                dt -= value;
+                _AvailableModesChanged -= value;
             }
         }
-        private System.EventHandler<URadioServer.Radio.AvailableModesChangedEventArgs> dt;
+        private System.EventHandler<URadioServer.Radio.AvailableModesChangedEventArgs> _AvailableModesChanged;
         public event System.EventHandler<URadioServer.Radio.RadioTextChangedEventArgs> RadioTextChanged
         {
             [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] add
             {
-                du += value;
+                _RadioTextChanged += value;
             }
             [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] remove
             {
-                du -= value;
+                _RadioTextChanged -= value;
             }
         }
-        private System.EventHandler<URadioServer.Radio.RadioTextChangedEventArgs> du;
+        private System.EventHandler<URadioServer.Radio.RadioTextChangedEventArgs> _RadioTextChanged;
 
         public SerialPort SerialPort
         {
@@ -371,8 +371,8 @@ namespace Radio.Icom
             {
                 this._Mode = mode;
                 this._Filter = filter;
-                if (dt != null)
-                    dt(this, new URadioServer.Radio.AvailableModesChangedEventArgs(AvailableModes, AvailableFilters));
+                if (_AvailableModesChanged != null)
+                    _AvailableModesChanged(this, new URadioServer.Radio.AvailableModesChangedEventArgs(AvailableModes, AvailableFilters));
                 return URadioServer.Radio.Result.OK;
             }
             return URadioServer.Radio.Result.ERR_Range;
