@@ -24,7 +24,7 @@ namespace Radio.Icom
             SetAntenna = 0x12,
             SetLevel = 0x14,
             GetStatus = 0x15,
-            SetFlag = (byte)0x16,
+            SetFlag = 0x16,
             GetTransceiverID = 0x19
         }
 

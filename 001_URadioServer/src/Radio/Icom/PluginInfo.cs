@@ -23,8 +23,8 @@ namespace Radio.Icom
 				case "IC761":	return new CIV( 0x1e,1200, false);
 				case "IC7000":	return new CIV( 0x70,19200, true);
 				case "ICR75":	return new CIV( 0x5a,9600, false);
-				case "ICR8500":	return new CIV( (CIV.CIVAddress)0x4a,4800, true);
-				case "ICR9000":	return new CIV( (CIV.CIVAddress)0x2a,9600, true);
+				case "ICR8500":	return new CIV( CIV.CIVAddress.ICR8500,4800, true);
+				case "ICR9000":	return new CIV( CIV.CIVAddress.ICR9000,9600, true);
 				case "PERSEUS": return new CIV_Perseus();
 			}
 			return null;
