@@ -385,9 +385,9 @@ namespace Radio.Icom
 					if (!FindString("H100"))
 					{
 						// invalid baudrate, try all common rates
-						foreach (int en in new int[] { 300, 1200, 4800, 9600, 19200, 38400 })
+						foreach (int rate in new int[] { 300, 1200, 4800, 9600, 19200, 38400 })
 						{
-							COM.BaudRate = en;
+							COM.BaudRate = rate;
 							SendCommand("H100");
 							Thread.Sleep(50);
 						}
@@ -424,18 +424,18 @@ namespace Radio.Icom
 						bool eepromComplete = true;
 						for (int addr = 0; addr < eeprom.Length; addr++)
 						{
-							string as_a = addr.ToString("X2");
-							SendCommand("LD0" + as_a + "?");
-							if (!FindString("LD0" + as_a)) { eepromComplete = false; break; }
+							string addrHex = addr.ToString("X2");
+							SendCommand("LD0" + addrHex + "?");
+							if (!FindString("LD0" + addrHex)) { eepromComplete = false; break; }
 							string hex = ReadString(2);
 							eeprom[addr] = byte.Parse(hex, System.Globalization.NumberStyles.HexNumber);
 						}
 						Logger.LogA("PCR1000 EEPROM data (1): " + BitConverter.ToString(eeprom, 0, 64).Replace("-", ""));
 						Logger.LogA("PCR1000 EEPROM data (2): " + BitConverter.ToString(eeprom, 64, 64).Replace("-", ""));
-						string s_data0 = _Configuration.GetItem("Radio.Icom.PCR.EEPROMData", string.Empty);
-						string s_data1 = BitConverter.ToString(eeprom).Replace("-", "");
-						if (string.IsNullOrEmpty(s_data0)) { if (eepromComplete) _Configuration["Radio.Icom.PCR.EEPROMData"] = s_data1; }
-						else if (!s_data0.Equals(s_data1, StringComparison.OrdinalIgnoreCase)) Logger.LogA("PCR1000 EEPROM data has changed, possibly corrupt!");
+						string storedData = _Configuration.GetItem("Radio.Icom.PCR.EEPROMData", string.Empty);
+						string readData = BitConverter.ToString(eeprom).Replace("-", "");
+						if (string.IsNullOrEmpty(storedData)) { if (eepromComplete) _Configuration["Radio.Icom.PCR.EEPROMData"] = readData; }
+						else if (!storedData.Equals(readData, StringComparison.OrdinalIgnoreCase)) Logger.LogA("PCR1000 EEPROM data has changed, possibly corrupt!");
 						SendCommand("H100");
 						continue;
 					}
@@ -509,7 +509,6 @@ namespace Radio.Icom
 										break;
 									case '3': // Squelch threshold
 										ReadChar(); ReadChar();
-										receptOK = true;
 										receptOK = true;
 										break;
 								}
