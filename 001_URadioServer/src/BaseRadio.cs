@@ -512,18 +512,18 @@ namespace URadioServer
         {
             this._Capabilities.Bands = new FrequencyRange[] { new FrequencyRange(10000, 1300000000) };
             this._Capabilities.Filters.Clear();
-            this._Capabilities.Filters.Add((byte)3, "3k");
-            this._Capabilities.Filters.Add((byte)6, "6k");
-            this._Capabilities.Filters.Add((byte)15, "15k");
-            this._Capabilities.Filters.Add((byte)50, "50k");
-            this._Capabilities.Filters.Add((byte)230, "230k");
+            this._Capabilities.Filters.Add(3, "3k");
+            this._Capabilities.Filters.Add(6, "6k");
+            this._Capabilities.Filters.Add(15, "15k");
+            this._Capabilities.Filters.Add(50, "50k");
+            this._Capabilities.Filters.Add(230, "230k");
             this._Capabilities.Modes.Clear();
-            this._Capabilities.Modes.Add((byte)1, "AM");
-            this._Capabilities.Modes.Add((byte)2, "WFM");
-            this._Capabilities.Modes.Add((byte)3, "NFM");
-            this._Capabilities.Modes.Add((byte)4, "LSB");
-            this._Capabilities.Modes.Add((byte)5, "USB");
-            this._Capabilities.Modes.Add((byte)6, "CW");
+            this._Capabilities.Modes.Add(1, "AM");
+            this._Capabilities.Modes.Add(2, "WFM");
+            this._Capabilities.Modes.Add(3, "NFM");
+            this._Capabilities.Modes.Add(4, "LSB");
+            this._Capabilities.Modes.Add(5, "USB");
+            this._Capabilities.Modes.Add(6, "CW");
         }
 
         private ISettingsCollection _Configuration;

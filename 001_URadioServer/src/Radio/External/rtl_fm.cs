@@ -50,7 +50,7 @@ namespace Radio.External
 
 		public rtl_fm()
 		{
-			AvailableFilters = new byte[4]{ (byte)15,(byte)50,(byte)85,(byte)120 };
+			AvailableFilters = new byte[4]{ 15,50,85,120 };
 			AvailableModes = new byte[5] { (byte)EModulation.AM, (byte)EModulation.WFM, (byte)EModulation.FM, (byte)EModulation.LSB, (byte)EModulation.USB };
 			Capabilities = new ReceiverCapabilities();
 			Capabilities.Options = new ReceiverOptions[] { ReceiverOptions.Frequency,ReceiverOptions.Mode,ReceiverOptions.Filter };
@@ -140,7 +140,7 @@ namespace Radio.External
 				FileName = _RTLFM_Path,
 				RedirectStandardOutput = true,
 				UseShellExecute = false,
-				Arguments = string.Format("-M {0} -f {1} -s {2} {3} -r {4}", refredMode, frequency, (int)filter * 2000, string.IsNullOrEmpty(_RTLFM_Device)?string.Empty:"-d \"" + _RTLFM_Device.Replace("\"", string.Empty) + "\"", audio.SampleRate)
+				Arguments = string.Format("-M {0} -f {1} -s {2} {3} -r {4}", refredMode, frequency, filter * 2000, string.IsNullOrEmpty(_RTLFM_Device)?string.Empty:"-d \"" + _RTLFM_Device.Replace("\"", string.Empty) + "\"", audio.SampleRate)
 			};
 			return retVal;
 		}

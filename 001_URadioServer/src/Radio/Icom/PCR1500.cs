@@ -357,7 +357,7 @@ namespace Radio.Icom
 
 		private void SetByte(eSetField Field, sbyte Value)
 		{
-			SetByte(Field, (byte)(Value + (byte)128));
+			SetByte(Field, (byte)(Value + 128));
 		}
 
 		private void TheLoop()
