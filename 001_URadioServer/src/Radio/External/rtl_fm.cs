@@ -70,11 +70,10 @@ namespace Radio.External
 		#region IReceiver interface
 		public UserSetting[] GetSettings()
 		{
-			UserSetting[] retVal = new UserSetting[] { 
+			return new UserSetting[] { 
 				UserSetting.NewText("Radio.External.RTLFM.Path","fmio"),
 				UserSetting.NewText("Radio.External.RTLFM.Driver","default")
 			};
-			return retVal;
 		}
 
 		public Byte[] AvailableFilters { get; private set; }
@@ -134,7 +133,7 @@ namespace Radio.External
 					refredMode = "fm";
 					break;
 			}
-			var retVal = new ProcessStartInfo()
+			return new ProcessStartInfo()
 			{
 				ErrorDialog = false,
 				FileName = _RTLFM_Path,
@@ -142,7 +141,6 @@ namespace Radio.External
 				UseShellExecute = false,
 				Arguments = string.Format("-M {0} -f {1} -s {2} {3} -r {4}", refredMode, frequency, filter * 2000, string.IsNullOrEmpty(_RTLFM_Device)?string.Empty:"-d \"" + _RTLFM_Device.Replace("\"", string.Empty) + "\"", audio.SampleRate)
 			};
-			return retVal;
 		}
 
 		private void WorkerProc(object state)
