@@ -116,21 +116,21 @@ namespace Radio.External
 		private ProcessStartInfo RTLFMSetup()
 		{
 			restart = false;
-			string refredMode;
+			string modeName;
 			switch (mode)
 			{
 				case (byte)EModulation.AM:
-					refredMode = "am"; break;
+					modeName = "am"; break;
 				case (byte)EModulation.WFM:
-					refredMode = "wbfm"; break;
+					modeName = "wbfm"; break;
 				case (byte)EModulation.FM:
-					refredMode = "fm"; break;
+					modeName = "fm"; break;
 				case (byte)EModulation.LSB:
-					refredMode = "lsb"; break;
+					modeName = "lsb"; break;
 				case (byte)EModulation.USB:
-					refredMode = "usb"; break;
+					modeName = "usb"; break;
 				default:
-					refredMode = "fm";
+					modeName = "fm";
 					break;
 			}
 			return new ProcessStartInfo()
@@ -139,7 +139,7 @@ namespace Radio.External
 				FileName = _RTLFM_Path,
 				RedirectStandardOutput = true,
 				UseShellExecute = false,
-				Arguments = string.Format("-M {0} -f {1} -s {2} {3} -r {4}", refredMode, frequency, filter * 2000, string.IsNullOrEmpty(_RTLFM_Device)?string.Empty:"-d \"" + _RTLFM_Device.Replace("\"", string.Empty) + "\"", audio.SampleRate)
+				Arguments = string.Format("-M {0} -f {1} -s {2} {3} -r {4}", modeName, frequency, filter * 2000, string.IsNullOrEmpty(_RTLFM_Device)?string.Empty:"-d \"" + _RTLFM_Device.Replace("\"", string.Empty) + "\"", audio.SampleRate)
 			};
 		}
 
