@@ -197,31 +197,31 @@ namespace Radio.External
 			foreach (string val in Values)
 			{
 				if (val == null) continue;
-				string[] stuffarray = val.Split(new char[] { ':' });
-				if (stuffarray.Length < 2) continue;
-				string stuff2 = stuffarray[1].Trim();
-				switch (stuffarray[0].Trim())
+				string[] parts = val.Split(new char[] { ':' });
+				if (parts.Length < 2) continue;
+				string valueText = parts[1].Trim();
+				switch (parts[0].Trim())
 				{
 					case "Frequency":
-						int x1 = stuff2.IndexOf('(');
+						int x1 = valueText.IndexOf('(');
 						if (x1 == -1) continue;
-						int x2 = stuff2.IndexOf(' ', x1);
+						int x2 = valueText.IndexOf(' ', x1);
 						if (x2 == -1) continue;
 						// extract the value
 						decimal f;
-						if (!decimal.TryParse(stuff2.Substring(x1 + 1, x2 - x1 - 1), NumberStyles.Any, 
+						if (!decimal.TryParse(valueText.Substring(x1 + 1, x2 - x1 - 1), NumberStyles.Any, 
 								NumberFormatInfo.InvariantInfo, out f)) continue;
 						_Frequency = f;
 						break;
 					case "Signal strength/AFC":
-						int p = stuff2.IndexOf("%");
+						int p = valueText.IndexOf("%");
 						if (p == -1) continue;
-						int zz;
-						if (!int.TryParse(stuff2.Substring(0, p), out zz)) continue;
-						_Signal = (byte)Math.Min(255, Math.Max(0, zz * 255 / 100));
+						int percent;
+						if (!int.TryParse(valueText.Substring(0, p), out percent)) continue;
+						_Signal = (byte)Math.Min(255, Math.Max(0, percent * 255 / 100));
 						break;
 					case "Current audio mode":
-						_Mono = stuff2 == "mono";
+						_Mono = valueText == "mono";
 						break;
 				}
 			}
