@@ -464,11 +464,11 @@ namespace URadioServer
             }
             if (mode == 0)
             {
-                mode = 1;//AM
+                mode = (byte)EModulation.AM;
             }
             if (filter == 0)
             {
-                filter = 15;//15K
+                filter = (byte)EFilter.Filter15K;
             }
             //try to execute the request
             TuneRequest t = new TuneRequest((int)frequency, (EModulation)mode, (EFilter)filter);

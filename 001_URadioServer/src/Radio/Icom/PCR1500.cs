@@ -170,7 +170,7 @@ namespace Radio.Icom
 				case EModulation.WFM:
 					return new byte[] { 50, 230 };
 				default:
-					mode = 1;
+					mode = (byte)EModulation.AM;
 					return new byte[] { 3, 6, 15, 50 };
 			}
 		}
