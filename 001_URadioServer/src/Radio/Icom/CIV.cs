@@ -206,18 +206,18 @@ namespace Radio.Icom
                         Capabilities.Modes.Clear();
                         foreach (byte Checkmode in KnownModes.Keys)
                         {
-                            List<byte> MF = new List<byte>();
+                            List<byte> ModeFilterList = new List<byte>();
                             foreach (byte Checkfilter in new byte[] { 6, 15, 50 })
                             {
                                 if (DetectModes_Check(Checkmode, Checkfilter))
                                 {
-                                    MF.Add(Checkfilter);
+                                    ModeFilterList.Add(Checkfilter);
                                     if (!Filters.Contains(Checkfilter)) Filters.Add(Checkfilter);
                                 }
                             }
-                            if (MF.Count > 0)
+                            if (ModeFilterList.Count > 0)
                             {
-                                _ModeFilters.Add(Checkmode, MF.ToArray());
+                                _ModeFilters.Add(Checkmode, ModeFilterList.ToArray());
                                 Capabilities.Modes.Add(Checkmode, KnownModes[Checkmode]);
                             }
                         }
