@@ -50,7 +50,7 @@ namespace Radio.External
 
 		public rtl_fm()
 		{
-			AvailableFilters = new byte[4]{ (byte)15,(byte)50,(byte)85,(byte)120 };
+			AvailableFilters = new byte[4]{ 15,50,85,120 };
 			AvailableModes = new byte[5] { (byte)EModulation.AM, (byte)EModulation.WFM, (byte)EModulation.FM, (byte)EModulation.LSB, (byte)EModulation.USB };
 			Capabilities = new ReceiverCapabilities();
 			Capabilities.Options = new ReceiverOptions[] { ReceiverOptions.Frequency,ReceiverOptions.Mode,ReceiverOptions.Filter };
@@ -70,11 +70,10 @@ namespace Radio.External
 		#region IReceiver interface
 		public UserSetting[] GetSettings()
 		{
-			UserSetting[] retVal = new UserSetting[] { 
+			return new UserSetting[] { 
 				UserSetting.NewText("Radio.External.RTLFM.Path","fmio"),
 				UserSetting.NewText("Radio.External.RTLFM.Driver","default")
 			};
-			return retVal;
 		}
 
 		public Byte[] AvailableFilters { get; private set; }
@@ -117,32 +116,31 @@ namespace Radio.External
 		private ProcessStartInfo RTLFMSetup()
 		{
 			restart = false;
-			string refredMode;
+			string modeName;
 			switch (mode)
 			{
 				case (byte)EModulation.AM:
-					refredMode = "am"; break;
+					modeName = "am"; break;
 				case (byte)EModulation.WFM:
-					refredMode = "wbfm"; break;
+					modeName = "wbfm"; break;
 				case (byte)EModulation.FM:
-					refredMode = "fm"; break;
+					modeName = "fm"; break;
 				case (byte)EModulation.LSB:
-					refredMode = "lsb"; break;
+					modeName = "lsb"; break;
 				case (byte)EModulation.USB:
-					refredMode = "usb"; break;
+					modeName = "usb"; break;
 				default:
-					refredMode = "fm";
+					modeName = "fm";
 					break;
 			}
-			var retVal = new ProcessStartInfo()
+			return new ProcessStartInfo()
 			{
 				ErrorDialog = false,
 				FileName = _RTLFM_Path,
 				RedirectStandardOutput = true,
 				UseShellExecute = false,
-				Arguments = string.Format("-M {0} -f {1} -s {2} {3} -r {4}", refredMode, frequency, (int)filter * 2000, string.IsNullOrEmpty(_RTLFM_Device)?string.Empty:"-d \"" + _RTLFM_Device.Replace("\"", string.Empty) + "\"", audio.SampleRate)
+				Arguments = string.Format("-M {0} -f {1} -s {2} {3} -r {4}", modeName, frequency, filter * 2000, string.IsNullOrEmpty(_RTLFM_Device)?string.Empty:"-d \"" + _RTLFM_Device.Replace("\"", string.Empty) + "\"", audio.SampleRate)
 			};
-			return retVal;
 		}
 
 		private void WorkerProc(object state)

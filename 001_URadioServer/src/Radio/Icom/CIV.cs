@@ -24,7 +24,7 @@ namespace Radio.Icom
             SetAntenna = 0x12,
             SetLevel = 0x14,
             GetStatus = 0x15,
-            SetFlag = (byte)0x16,
+            SetFlag = 0x16,
             GetTransceiverID = 0x19
         }
 
@@ -32,26 +32,26 @@ namespace Radio.Icom
         {
             [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] add
             {
-                dt += value;
+                _AvailableModesChanged += value;
             }
             [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] remove
             {
-                dt -= value;
+                _AvailableModesChanged -= value;
             }
         }
-        private System.EventHandler<URadioServer.Radio.AvailableModesChangedEventArgs> dt;
+        private System.EventHandler<URadioServer.Radio.AvailableModesChangedEventArgs> _AvailableModesChanged;
         public event System.EventHandler<URadioServer.Radio.RadioTextChangedEventArgs> RadioTextChanged
         {
             [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] add
             {
-                du += value;
+                _RadioTextChanged += value;
             }
             [System.Runtime.CompilerServices.MethodImpl (System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] remove
             {
-                du -= value;
+                _RadioTextChanged -= value;
             }
         }
-        private System.EventHandler<URadioServer.Radio.RadioTextChangedEventArgs> du;
+        private System.EventHandler<URadioServer.Radio.RadioTextChangedEventArgs> _RadioTextChanged;
 
         public SerialPort SerialPort
         {
@@ -206,18 +206,18 @@ namespace Radio.Icom
                         Capabilities.Modes.Clear();
                         foreach (byte Checkmode in KnownModes.Keys)
                         {
-                            List<byte> MF = new List<byte>();
+                            List<byte> ModeFilterList = new List<byte>();
                             foreach (byte Checkfilter in new byte[] { 6, 15, 50 })
                             {
                                 if (DetectModes_Check(Checkmode, Checkfilter))
                                 {
-                                    MF.Add(Checkfilter);
+                                    ModeFilterList.Add(Checkfilter);
                                     if (!Filters.Contains(Checkfilter)) Filters.Add(Checkfilter);
                                 }
                             }
-                            if (MF.Count > 0)
+                            if (ModeFilterList.Count > 0)
                             {
-                                _ModeFilters.Add(Checkmode, MF.ToArray());
+                                _ModeFilters.Add(Checkmode, ModeFilterList.ToArray());
                                 Capabilities.Modes.Add(Checkmode, KnownModes[Checkmode]);
                             }
                         }
@@ -371,8 +371,8 @@ namespace Radio.Icom
             {
                 this._Mode = mode;
                 this._Filter = filter;
-                if (dt != null)
-                    dt(this, new URadioServer.Radio.AvailableModesChangedEventArgs(AvailableModes, AvailableFilters));
+                if (_AvailableModesChanged != null)
+                    _AvailableModesChanged(this, new URadioServer.Radio.AvailableModesChangedEventArgs(AvailableModes, AvailableFilters));
                 return URadioServer.Radio.Result.OK;
             }
             return URadioServer.Radio.Result.ERR_Range;
