@@ -86,20 +86,20 @@ namespace URadioServer
 
 		private void connect()
 		{
-			Console.WriteLine("Hub: Connecting to hub at hub.receivernet.example:" + hubPort + "...");
+			Console.WriteLine("Hub: Connecting to hub at " + hubAddress + ":" + hubPort + "...");
 
 			_socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			_socket.Connect(hubAddress, hubPort);
 			if (!_socket.Connected)
 			{
-				throw new System.Net.Sockets.SocketException(10057);
+				throw new System.Net.Sockets.SocketException((int)SocketError.NotConnected);
 			}
 			_socket.NoDelay = true;
 			_socket.ReceiveTimeout = 30000;
 			_socket.SendTimeout = 5000;
 			Console.WriteLine("Hub: Connected, authenticating...");
 			_stream = new TCPStream(_socket);
-			_stream.WriteByte((byte)0x32);
+			_stream.WriteByte(0x32);
 			PmlChannel = new TCPPmlChannel(_stream);
 		}
 
@@ -111,7 +111,7 @@ namespace URadioServer
 			cfgreply.Add("Protocol", (PmlString)"3.0.2");
 			cfgreply.Add("Server", new PmlDictionary {
 				{ "Software", "URadioServer" },
-				{ "Version", 3225 },
+				{ "Version", ServerManager.Version },
 				{ "Platform", Environment.OSVersion.Platform.ToString() },
 				{ "OS", Environment.OSVersion.VersionString },
 				{ "Time", DateTime.Now.ToUniversalTime().ToString() },
