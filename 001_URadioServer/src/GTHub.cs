@@ -276,9 +276,9 @@ namespace URadioServer
 					Console.WriteLine("Hub: Connection lost.");
 				}
 				catch (System.Threading.ThreadAbortException) { break; }
-				catch (Exception hat)
+				catch (Exception err)
 				{
-					_server.Logger.Log(hat.ToString());
+					_server.Logger.Log(err.ToString());
 				}
 				finally
 				{
@@ -350,9 +350,9 @@ namespace URadioServer
 							if(req.GetChild("Stream")!=null)
 							{
 								var streamName=req.GetChild("Stream").ToString();
-								foreach(var e2 in recv.Audio.Encoders)
-									if(e2.Name==streamName||e2.Mountpoint==streamName)
-										enc=e2;
+								foreach(var candidate in recv.Audio.Encoders)
+									if(candidate.Name==streamName||candidate.Mountpoint==streamName)
+										enc=candidate;
 							}
 
 							new RelayAudioStream(recv, enc, req.GetChild("Host").ToString(), req.GetChild("Port").ToInt32());

@@ -13,10 +13,10 @@ namespace URadioServer
         {
             DependencyLoader.Initialize();
 
-            RunA(args);
+            Run(args);
         }
 
-        static void RunA(string[] args)
+        static void Run(string[] args)
         {
             ServerManager server = new ServerManager();
             server.Run(new ServerConsoleManager());

@@ -219,16 +219,16 @@ namespace URadioServer
 
         internal static void loadConfigurationFromPml(ISettingsCollection Config, PmlDictionary cnf)
         {
-            foreach (KeyValuePair<string, PmlElement> var in cnf)
+            foreach (KeyValuePair<string, PmlElement> entry in cnf)
             {
-                if (var.Value.Type == PmlElement.ElementType.Null)
+                if (entry.Value.Type == PmlElement.ElementType.Null)
                 {
-                    if (Config.Contains(var.Key))
-                        Config.Remove(var.Key);
+                    if (Config.Contains(entry.Key))
+                        Config.Remove(entry.Key);
                 }
                 else
                 {
-                    Config[var.Key] = var.Value.ToString();
+                    Config[entry.Key] = entry.Value.ToString();
                 }
             }
         }
@@ -926,12 +926,12 @@ namespace URadioServer
             Log(e.Exception);
         }
 
-        void Log(Exception text)
+        void Log(Exception ex)
         {
             if (Logger != null)
-                Logger.Log(text.ToString());
+                Logger.Log(ex.ToString());
             else
-                Console.WriteLine(text.ToString());
+                Console.WriteLine(ex.ToString());
         }
 
         void Log(string text)
