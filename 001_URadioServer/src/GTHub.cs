@@ -180,8 +180,7 @@ namespace URadioServer
 
 		public bool CreateReceiver(uint id)
 		{
-			PmlElement resp=PmlCall(new PmlDictionary { { "CMD", "RECV_CREATE" }, { "ID", id } });
-			return resp.ToInt32() == 1;
+			return PmlCall(new PmlDictionary { { "CMD", "RECV_CREATE" }, { "ID", id } }).ToInt32() == 1;
 		}
 
 		public void Close()

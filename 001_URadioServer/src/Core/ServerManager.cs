@@ -375,8 +375,7 @@ namespace URadioServer
                     {
                         if (Receivers.Count == 0)
                             return null;
-                        var receiver = Receivers[0];
-                        return receiver.PmlCall(Request);
+                        return Receivers[0].PmlCall(Request);
                     }
 
                 case "GLOBALCHAT":
