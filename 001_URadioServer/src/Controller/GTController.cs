@@ -172,7 +172,7 @@ namespace URadioServer
             if (Protocol > 2)
                 SendCommand("PROTOCOL", Math.Min(Protocol, 3).ToString());
             if (Protocol > 1)
-                SendCommand("VERSION", 3225.ToString());
+                SendCommand("VERSION", ServerManager.Version.ToString());
 
             Radio = _receiver.RadioManager;
 
@@ -495,23 +495,23 @@ namespace URadioServer
                     break;
 
                 case "SETSTM":
-                    trySetOption((ReceiverOptions)104, byte.Parse(Arg[1]));
+                    trySetOption(ReceiverOptions.StereoMono, byte.Parse(Arg[1]));
                     break;
 
                 case "SETAGC":
-                    trySetOption((ReceiverOptions)101, byte.Parse(Arg[1]));
+                    trySetOption(ReceiverOptions.AGC, byte.Parse(Arg[1]));
                     break;
 
                 case "SETATT":
-                    trySetOption((ReceiverOptions)100, byte.Parse(Arg[1]));
+                    trySetOption(ReceiverOptions.Attenuator, byte.Parse(Arg[1]));
                     break;
 
                 case "SETSQL":
-                    trySetOption((ReceiverOptions)2, (byte)Math.Min(byte.Parse(Arg[1]) * 2.56, 255));
+                    trySetOption(ReceiverOptions.Squelch, (byte)Math.Min(byte.Parse(Arg[1]) * 2.56, 255));
                     break;
 
                 case "SQUELCH":
-                    trySetOption((ReceiverOptions)2, byte.Parse(Arg[1]));
+                    trySetOption(ReceiverOptions.Squelch, byte.Parse(Arg[1]));
                     break;
 
                 case "OPTION":

@@ -112,7 +112,7 @@ namespace URadioServer
 			{
 				{ "cmd", "init" },
 				{ "protocol", 4 },
-				{ "version", 3225 },
+				{ "version", ServerManager.Version },
 			};
 			if (Radio == null)
 				welcome.Add("tune", new PmlDictionary()
@@ -715,9 +715,9 @@ namespace URadioServer
 					prefix = "%";
 				else if (u.Level >= 50)
 					prefix = "+";
-				else if (u.Level == 37)
+				else if (u.Level == (int)GTLevels.Listener)
 					prefix = "[T]";
-				else if (u.Level == 36)
+				else if (u.Level == (int)GTLevels.Player)
 					prefix  = "[E]";
 
 				PmlDictionary cur = new PmlDictionary()
