@@ -470,28 +470,28 @@ namespace URadioServer
 
                     if (Arg[1].Length < 4)
                         return;
-                    EModulation NewM1;
+                    EModulation NewMode;
                     switch (byte.Parse(Arg[1].Substring(1, 1))) // mode
                     {
-                        case 0: NewM1 = EModulation.LSB; break;
-                        case 1: NewM1 = EModulation.USB; break;
-                        case 2: NewM1 = EModulation.AM; break;
-                        case 3: NewM1 = EModulation.CW; break;
-                        case 5: NewM1 = EModulation.NFM; break;
-                        case 6: NewM1 = EModulation.WFM; break;
-                        default: NewM1 = (EModulation)0; break;
+                        case 0: NewMode = EModulation.LSB; break;
+                        case 1: NewMode = EModulation.USB; break;
+                        case 2: NewMode = EModulation.AM; break;
+                        case 3: NewMode = EModulation.CW; break;
+                        case 5: NewMode = EModulation.NFM; break;
+                        case 6: NewMode = EModulation.WFM; break;
+                        default: NewMode = (EModulation)0; break;
                     }
-                    byte NewB1;
+                    byte NewFilter;
                     switch (byte.Parse(Arg[1].Substring(3, 1))) // filter
                     {
-                        case 0: NewB1 = 3; break;
-                        case 1: NewB1 = 6; break;
-                        case 2: NewB1 = 15; break;
-                        case 3: NewB1 = 50; break;
-                        case 4: NewB1 = 230; break;
-                        default: NewB1 = 0; break;
+                        case 0: NewFilter = 3; break;
+                        case 1: NewFilter = 6; break;
+                        case 2: NewFilter = 15; break;
+                        case 3: NewFilter = 50; break;
+                        case 4: NewFilter = 230; break;
+                        default: NewFilter = 0; break;
                     }
-                    ChatSendError("Mode/Filter", Radio.SetTuning(this, 0, (byte)NewM1, NewB1));
+                    ChatSendError("Mode/Filter", Radio.SetTuning(this, 0, (byte)NewMode, NewFilter));
                     break;
 
                 case "SETSTM":

@@ -323,8 +323,8 @@ namespace URadioServer
 				}
 				else if (msg.StartsWith("/option"))
 				{
-					string[] tmp = msg.Split(' ');
-					trySetOption((URadioServer.Radio.ReceiverOptions)byte.Parse(tmp[1]), int.Parse(tmp[2]), false);
+					string[] args = msg.Split(' ');
+					trySetOption((URadioServer.Radio.ReceiverOptions)byte.Parse(args[1]), int.Parse(args[2]), false);
 				}
 				else if (User.Level >= 70 && msg.StartsWith("/audio downmix"))
 				{
