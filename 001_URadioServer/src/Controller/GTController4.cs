@@ -112,7 +112,7 @@ namespace URadioServer
 			{
 				{ "cmd", "init" },
 				{ "protocol", 4 },
-				{ "version", 3225 },
+				{ "version", ServerManager.Version },
 			};
 			if (Radio == null)
 				welcome.Add("tune", new PmlDictionary()
@@ -323,8 +323,8 @@ namespace URadioServer
 				}
 				else if (msg.StartsWith("/option"))
 				{
-					string[] tmp = msg.Split(' ');
-					trySetOption((URadioServer.Radio.ReceiverOptions)byte.Parse(tmp[1]), int.Parse(tmp[2]), false);
+					string[] args = msg.Split(' ');
+					trySetOption((URadioServer.Radio.ReceiverOptions)byte.Parse(args[1]), int.Parse(args[2]), false);
 				}
 				else if (User.Level >= 70 && msg.StartsWith("/audio downmix"))
 				{
@@ -715,9 +715,9 @@ namespace URadioServer
 					prefix = "%";
 				else if (u.Level >= 50)
 					prefix = "+";
-				else if (u.Level == 37)
+				else if (u.Level == (int)GTLevels.Listener)
 					prefix = "[T]";
-				else if (u.Level == 36)
+				else if (u.Level == (int)GTLevels.Player)
 					prefix  = "[E]";
 
 				PmlDictionary cur = new PmlDictionary()
