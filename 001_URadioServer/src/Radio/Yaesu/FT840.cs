@@ -158,25 +158,25 @@ namespace Radio.Yaesu
 			
 			switch (mode)
 			{
-				case 4: mdata = 0; break;
-				case 5: mdata = 1; break;
-				case 6: mdata = (Byte)(filter < 10 ? 3 : 2); break;
-				case 1: mdata = (byte)(filter < 10 ? 5 : 4); break;
-				case 2:
-				case 3:
+				case (byte)EModulation.LSB: mdata = 0; break;
+				case (byte)EModulation.USB: mdata = 1; break;
+				case (byte)EModulation.CW: mdata = (Byte)(filter < 10 ? 3 : 2); break;
+				case (byte)EModulation.AM: mdata = (byte)(filter < 10 ? 5 : 4); break;
+				case (byte)EModulation.WFM:
+				case (byte)EModulation.FM:
 					mdata = 6;
-					mode = 3;
+					mode = (byte)EModulation.FM;
 					break;
 				default:
 					mdata = 4;
-					mode = (byte)1;
+					mode = (byte)EModulation.AM;
 					break;
 			}
 		
 			if (mode != this._Mode)
 			{
 				//New mode
-				if (mode == (byte)6 || mode == (byte)1)
+				if (mode == (byte)EModulation.CW || mode == (byte)EModulation.AM)
 				{
 					AvailableFilters = new byte[2] { (byte)EFilters.narrow, (byte)EFilters.normal };
 				}
