@@ -46,7 +46,7 @@ namespace Radio.Yaesu
 			AvailableModes = new byte[] { (byte)EModulation.AM, (byte)EModulation.FM, (byte)EModulation.LSB, (byte)EModulation.USB, (byte)EModulation.CW };
 		}
 
-		#region IRadioTopInterface Members
+		#region IReceiver Members
 
 		public Byte[] AvailableFilters { get; private set; }
 		public Byte[] AvailableModes { get; private set; }
@@ -224,13 +224,9 @@ namespace Radio.Yaesu
 
 		public UserSetting[] GetSettings()
 		{
-			UserSetting[] retVal = new UserSetting[]{
-															 UserSetting.NewSelectText("Radio.Yaesu.CAT.ComPort", SerialPort.GetPortNames())
-														  };
-
-
-
-			return retVal;
+			return new UserSetting[]{
+				UserSetting.NewSelectText("Radio.Yaesu.CAT.ComPort", SerialPort.GetPortNames())
+			};
 		}
 
 		/// <summary>
