@@ -138,47 +138,47 @@ namespace Radio.Yaesu
 
 		public URadioServer.Radio.Result SetTuning(ref System.UInt64 Frequency, ref System.Byte Modulation, ref System.Byte Filter)
 		{
-			byte arg0 = 0x03;
+			byte arg1 = 0x03;
 			if (Modulation != 0)
 			{
-				byte arg1;
+				byte arg0;
 				switch ((URadioServer.Radio.EModulation)Modulation)
 				{
 					case URadioServer.Radio.EModulation.LSB:
-						arg1 = 0b00000000;
+						arg0 = 0b00000000;
 						break;
 					case URadioServer.Radio.EModulation.USB:
-						arg1 = 0b00000001;
+						arg0 = 0b00000001;
 						break;
 					case URadioServer.Radio.EModulation.CW:
-						arg1 = 0b00000010;
+						arg0 = 0b00000010;
 						break;
 					case URadioServer.Radio.EModulation.AM:
 						if (Filter < 15)
 						{
-							arg1 = 0b10000100;
+							arg0 = 0b10000100;
 						}
 						else if (Filter < 230)
 						{
-							arg1 = 0b00000100;
+							arg0 = 0b00000100;
 						}
 						else
 						{
-							arg1 = 0b01000100;
+							arg0 = 0b01000100;
 						}
 						break;
 					case URadioServer.Radio.EModulation.NFM:
-						arg1= 0b10001000;
-						arg0 = 0x43;
+						arg0= 0b10001000;
+						arg1 = 0x43;
 						break;
 					case URadioServer.Radio.EModulation.WFM:
-						arg1 = 0b01001000;
-						arg0 = 0x04;
+						arg0 = 0b01001000;
+						arg1 = 0x04;
 						break;
 					default:
 						return URadioServer.Radio.Result.ERR_Range;
 				}
-				SendCommand(ECatCommand.OpMode, arg1, arg0);
+				SendCommand(ECatCommand.OpMode, arg0, arg1);
 			}
 			if (Frequency != 0)
 			{
