@@ -4,8 +4,8 @@ using System.Threading;
 
 namespace Radio.Yaesu
 {
-	/// <summary>This fixed implementation of the Yaesu VR-5000 
-	/// only supports a single VFO and all AM filters and Capabilities.Modulations. Supported changes are:
+	/// <summary>This implementation of the Yaesu VR-5000 
+	/// only supports a single VFO and all AM filters and modulations. Supported changes are:
 	/// * Frequency
 	/// * Modulation
 	/// * Filter 
