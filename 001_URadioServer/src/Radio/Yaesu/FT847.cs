@@ -157,7 +157,7 @@ namespace Radio.Yaesu
 		
 		public Result SetTuning(ref ulong frequency, ref byte mode, ref byte filter)
 		{
-			byte ts = 0;
+			byte opMode = 0;
 			if (frequency == 0) frequency = _Frequency;
 			if (mode == 0) mode = _Mode;
 			if (filter == 0) filter = _Filter;
@@ -166,20 +166,20 @@ namespace Radio.Yaesu
 
 			switch (mode)
 			{
-				case (byte)EModulation.LSB: ts = 0x00; break;
-				case (byte)EModulation.USB: ts = 0x01; break;
-				case (byte)EModulation.AM: ts = 0x04; break;
-				case (byte)EModulation.CW: ts = 0x02; break;
+				case (byte)EModulation.LSB: opMode = 0x00; break;
+				case (byte)EModulation.USB: opMode = 0x01; break;
+				case (byte)EModulation.AM: opMode = 0x04; break;
+				case (byte)EModulation.CW: opMode = 0x02; break;
 				case (byte)EModulation.FM:  
-				case (byte)EModulation.WBFM: ts = 0x08; mode = (byte)EModulation.FM; break;
+				case (byte)EModulation.WBFM: opMode = 0x08; mode = (byte)EModulation.FM; break;
 				default: 
-					ts = 0x04; 
+					opMode = 0x04; 
 					mode = (byte)EModulation.AM;
 					break;
 			}
 			
 			filter = (byte)EFilter.WIDE;
-			SendCommand(ECatCommand.OpMode, ts);
+			SendCommand(ECatCommand.OpMode, opMode);
 
 			string fq = (frequency / 10).ToString("00000000");
 			
