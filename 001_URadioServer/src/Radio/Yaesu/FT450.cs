@@ -100,7 +100,7 @@ namespace Radio.Yaesu
         int failures; //count number of times we really fail :)
         public Result GetStatus(ref bool Online, ref bool SquelchOpen, ref byte Signal )
         {
-            Char[] array = new Char[7];
+            Char[] reply = new Char[7];
 
             Online = false;
             try
@@ -110,10 +110,10 @@ namespace Radio.Yaesu
                 System.Threading.Thread.Sleep(25); //give device some time to follow
                 COM.WriteLine("SM0"); //query aray signal
                 System.Threading.Thread.Sleep(50); //give device some time to respond
-                COM.Read(array, 0, 7);
-                if (array[0] == 'S' && array[1] == 'M' && array[6] == ';')
+                COM.Read(reply, 0, 7);
+                if (reply[0] == 'S' && reply[1] == 'M' && reply[6] == ';')
                 {
-                    Online = byte.TryParse(new String(array, 3, 3), out Signal);
+                    Online = byte.TryParse(new String(reply, 3, 3), out Signal);
                     SquelchOpen = true; //up to us to handle it in rx.cs
                     return Result.OK;
                 }
