@@ -162,29 +162,29 @@ namespace Radio.Yaesu
 			#region mode and filter check
 			if (mode == (byte)EMode.LSB)
 			{
-				m = (byte)1;
+				m = 1;
 				filter = 6;	// fixed to narrow
 			}
 			else if (mode == (byte)EMode.USB)
 			{
-				m = (byte)2;
+				m = 2;
 				filter = 6;	// fixed to narrow
 			}
 			else if (mode == (byte)EMode.AM)
 			{
-				m = (byte)0;
+				m = 0;
 				if (filter < 15)	{ m |= 8;	filter = 6; }	// narrow
 				if (filter > 15)	{ m |= 0;	filter = 15; }	// wide
 			}
 			else if (mode == (byte)EMode.CW)
 			{
-				m = (byte)3;
+				m = 3;
 				if (filter < 15)	{ m |= 8|3;	filter = 6; }	// narrow
 				if (filter > 15)	{ m |= 0|3;	filter = 15; }	// wide
 			}
 			else if (mode == (byte)EMode.FM)
 			{
-				m = (byte)12;
+				m = 12;
 				filter = 15;	// wide fixed
 			}
 			#endregion
