@@ -253,7 +253,7 @@ namespace URadioServer
 			{
 				for (int i = 0; i < newData.Length; i++)
 				{
-					float val = newData[i] * (float)_volume;
+					float val = newData[i] * _volume;
 					if (val < -0x8000) newData[i] = -0x8000;
 					else if (val > 0x7fff) newData[i] = 0x7fff;
 					else newData[i] = (short)val;

@@ -90,7 +90,7 @@ namespace URadioServer
 			var tmpArray = _processorsArray;
 			if (tmpArray != null && tmpArray.Length != 0)
 			{
-				Int32 _SamplesPerBuffer = (Int32)(Length/2) / Channels;
+				Int32 _SamplesPerBuffer = (Length/2) / Channels;
 				Int32 _SampleRate = SampleRate;
 				var shortSamples = new Int16[Length/2];
 				System.Buffer.BlockCopy(Data, 0, shortSamples, 0, shortSamples.Length * 2);

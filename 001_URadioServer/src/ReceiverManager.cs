@@ -658,7 +658,7 @@ namespace URadioServer
 						ulong Frequency = 0;
 						byte Mode = 0;
 						byte Filter = 0;
-						if (cmd.GetChild("F") != null) Frequency = (ulong)cmd.GetChild("F").ToUInt64();
+						if (cmd.GetChild("F") != null) Frequency = cmd.GetChild("F").ToUInt64();
 						if (cmd.GetChild("M") != null) Mode = cmd.GetChild("M").ToByte();
 						if (cmd.GetChild("B") != null) Filter = cmd.GetChild("B").ToByte();
 						return (int)RadioManager.SetTuning(this, Frequency, Mode, Filter);
