@@ -161,7 +161,7 @@ namespace URadioServer
 				if (!byte.TryParse(dmax[i], out _DenyOption[i]))
 					_DenyOption[i] = (byte)System.Enum.Parse(typeof(ReceiverOptions), dmax[i]);
 			}
-			_Options[3] = 128;
+			_Options[(int)ReceiverOptions.IfShift] = 128;
 			_Thread = new Thread(Worker);
 			_Thread.Start();
 		}
