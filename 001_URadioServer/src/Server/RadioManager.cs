@@ -125,41 +125,41 @@ namespace URadioServer
 			_Capabilities = _Radio.Capabilities;
 			_Configuration = Configuration;
 
-			string[] dmax = _Configuration.GetItem("Deny.Frequency", string.Empty).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-			_DenyFrequency = new ForbiddenRange<ulong>[dmax.Length];
-			for (int i = 0; i < dmax.Length; i++)
+			string[] deny = _Configuration.GetItem("Deny.Frequency", string.Empty).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+			_DenyFrequency = new ForbiddenRange<ulong>[deny.Length];
+			for (int i = 0; i < deny.Length; i++)
 			{
-				string[] f = dmax[i].Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+				string[] f = deny[i].Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
 				ulong min = ulong.Parse(f[0]);
 				ulong max = min;
 				if(f.Length>=2)
 					max = ulong.Parse(f[1]);
 				_DenyFrequency[i] = new ForbiddenRange<ulong>(min, max);
 			}
-			dmax = _Configuration.GetItem("Deny.Modulation", string.Empty).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-			_DenyModulation = new byte[dmax.Length];
-			for (int i = 0; i < dmax.Length; i++)
+			deny = _Configuration.GetItem("Deny.Modulation", string.Empty).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+			_DenyModulation = new byte[deny.Length];
+			for (int i = 0; i < deny.Length; i++)
 			{
-				if (!byte.TryParse(dmax[i], out _DenyModulation[i]))
-					_DenyModulation[i] = (byte)System.Enum.Parse(typeof(EModulation), dmax[i]);
+				if (!byte.TryParse(deny[i], out _DenyModulation[i]))
+					_DenyModulation[i] = (byte)System.Enum.Parse(typeof(EModulation), deny[i]);
 			}
-			dmax = _Configuration.GetItem("Deny.Filter", string.Empty).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-			_DenyFilter = new ForbiddenRange<byte>[dmax.Length];
-			for (int i = 0; i < dmax.Length; i++)
+			deny = _Configuration.GetItem("Deny.Filter", string.Empty).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+			_DenyFilter = new ForbiddenRange<byte>[deny.Length];
+			for (int i = 0; i < deny.Length; i++)
 			{
-				string[] f = dmax[i].Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+				string[] f = deny[i].Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
 				byte min = byte.Parse(f[0]);
 				byte max = min;
 				if (f.Length >= 2)
 					max = byte.Parse(f[1]);
 				_DenyFilter[i] = new ForbiddenRange<byte>(min, max);
 			}
-			dmax = _Configuration.GetItem("Deny.Option", string.Empty).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-			_DenyOption = new byte[dmax.Length];
-			for (int i = 0; i < dmax.Length; i++)
+			deny = _Configuration.GetItem("Deny.Option", string.Empty).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+			_DenyOption = new byte[deny.Length];
+			for (int i = 0; i < deny.Length; i++)
 			{
-				if (!byte.TryParse(dmax[i], out _DenyOption[i]))
-					_DenyOption[i] = (byte)System.Enum.Parse(typeof(ReceiverOptions), dmax[i]);
+				if (!byte.TryParse(deny[i], out _DenyOption[i]))
+					_DenyOption[i] = (byte)System.Enum.Parse(typeof(ReceiverOptions), deny[i]);
 			}
 			_Options[(int)ReceiverOptions.IfShift] = 128;
 			_Thread = new Thread(Worker);
