@@ -506,19 +506,19 @@ namespace URadioServer
 						}
 						try
 						{
-							bool Online1 = false;
-							bool SquelchOpen1 = false;
-							byte Signal1 = 0;
-							_Radio.GetStatus(ref Online1, ref SquelchOpen1, ref Signal1);
-							if (Online1 != Online && Frequency == 0)
+							bool online = false;
+							bool squelchOpen = false;
+							byte signal = 0;
+							_Radio.GetStatus(ref online, ref squelchOpen, ref signal);
+							if (online != Online && Frequency == 0)
 								lock (_CommandQueue)
 									_CommandQueue.Enqueue(new SetTuningCommand(this, 0, 0, 0));
-							if (Online1 != Online || SquelchOpen1 != SquelchOpen || Signal1 != Signal)
+							if (online != Online || squelchOpen != SquelchOpen || signal != Signal)
 							{
-								StatusChangedEventArgs args = new StatusChangedEventArgs(Online1, SquelchOpen1, Signal1, Online1 != Online, SquelchOpen1 != SquelchOpen, Signal1 != Signal);
-								Online = Online1;
-								SquelchOpen = SquelchOpen1;
-								Signal = Signal1;
+								StatusChangedEventArgs args = new StatusChangedEventArgs(online, squelchOpen, signal, online != Online, squelchOpen != SquelchOpen, signal != Signal);
+								Online = online;
+								SquelchOpen = squelchOpen;
+								Signal = signal;
 								if (StatusChanged != null)
 									StatusChanged(this, args);
 							}
