@@ -62,11 +62,11 @@ namespace URadioServer
 
                 NetworkStream strm = _TCPClient.GetStream();
 
-                StreamWriter rd = new StreamWriter(strm, System.Text.Encoding.ASCII);
-                rd.NewLine = "\r\n";
-                rd.AutoFlush = true;
+                StreamWriter writer = new StreamWriter(strm, System.Text.Encoding.ASCII);
+                writer.NewLine = "\r\n";
+                writer.AutoFlush = true;
 
-                rd.WriteLine("GA:" + value.ToString());
+                writer.WriteLine("GA:" + value.ToString());
                 
                 return true;
             }

@@ -110,9 +110,9 @@ namespace URadioServer
 
         private void reportState(int value)
         {
-            System.Collections.Generic.IDictionary<string, string> perr = new System.Collections.Generic.Dictionary<string, string>();
-            perr.Add("VALUE", value.ToString());
-            manager.BroadcastExtMessageUsers(manager, "ANT_ROT", "USER", perr);                 
+            System.Collections.Generic.IDictionary<string, string> args = new System.Collections.Generic.Dictionary<string, string>();
+            args.Add("VALUE", value.ToString());
+            manager.BroadcastExtMessageUsers(manager, "ANT_ROT", "USER", args);                 
         }
     }
 }
