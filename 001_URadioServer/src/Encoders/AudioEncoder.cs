@@ -38,7 +38,7 @@ namespace URadioServer {
 		/// <remarks>Please don't perform any long-running operations in this method!</remarks>
 		public abstract void ProcessAudioBlock(byte[] data, int length, int realChannels, int sampleRate);
 		public EventHandler<LogEntryEventArgs> LogEntry;
-		private AudioProcessor Recorder = null;
+		private AudioProcessor Processor = null;
 		protected bool HasListeners { get; private set; }
 
 		private List<IStreamTarget> Listeners = new List<IStreamTarget>();
@@ -73,8 +73,8 @@ namespace URadioServer {
 		/// Attaches the encoder to the audio processor that feeds it.
 		/// </summary>
 		/// <remarks><note>Subclasses must call this method.</note></remarks>
-		public virtual void Configure(AudioProcessor Recorder) {
-			this.Recorder = Recorder;
+		public virtual void Configure(AudioProcessor Processor) {
+			this.Processor = Processor;
 		}
 
 		/// <summary>
@@ -191,7 +191,7 @@ namespace URadioServer {
 		}
 
 		public virtual void Close() {
-			Recorder.Remove(this);
+			Processor.Remove(this);
 
 			foreach (IStreamTarget Client in ListenersArray) {
 				try {
@@ -204,7 +204,7 @@ namespace URadioServer {
 			lock (Listeners) {
 				Listeners.Add(Client);
 				ListenersArray = Listeners.ToArray();
-				if (!HasListeners) Recorder.Add(this);
+				if (!HasListeners) Processor.Add(this);
 				HasListeners = true;
 			}
 		}
@@ -214,7 +214,7 @@ namespace URadioServer {
 				Listeners.Remove(Client);
 				ListenersArray = Listeners.ToArray();
 				HasListeners = ListenersArray.Length != 0;
-				if (!HasListeners) Recorder.Remove(this);
+				if (!HasListeners) Processor.Remove(this);
 			}
 		}
 

@@ -16,8 +16,8 @@ namespace URadioServer {
 		/// <summary>
 		/// Configures the Lame encoder process and starts the encoder worker thread.
 		/// </summary>
-		public override void Configure(AudioProcessor Recorder) {
-			base.Configure(Recorder);
+		public override void Configure(AudioProcessor Processor) {
+			base.Configure(Processor);
 
 			//configure and start the encoder
 			if (Environment.OSVersion.Platform == PlatformID.Unix) {

@@ -81,9 +81,9 @@ namespace URadioServer
         {         
         }
 
-        public override void Configure(AudioProcessor Recorder)
+        public override void Configure(AudioProcessor Processor)
         {
-            base.Configure(Recorder);
+            base.Configure(Processor);
             ConfigureA(16, 44100, 1);
         }
         private void ConfigureA(int BitWidth, int NewSampleRate, int NumChannels)
