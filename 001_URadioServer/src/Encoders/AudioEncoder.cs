@@ -53,7 +53,7 @@ namespace URadioServer {
 		/// <summary>
 		/// The number of audio channels the encoder will encode.
 		/// </summary>
-		/// <remarks>Note that this property will not change the input stream. to do this, see <see cref="URadioServer.AudioSource.StreamChannels;"/></remarks>
+		/// <remarks>Note that this property will not change the input stream. to do this, see the Audio.Channels setting.</remarks>
 		public ChannelModes Channels { get; set; }
 
 		public int SampleRate { get; set; }

@@ -35,7 +35,7 @@ namespace URadioServer {
 			EncoderStartInfo.RedirectStandardError = false;
 			EncoderStartInfo.UseShellExecute = false;
 			EncoderStartInfo.CreateNoWindow = true;
-			ConfigureA(16, 44100, 1);
+			ConfigureEncoder(16, 44100, 1);
 
 			//Execute it once to see if it will error
 			using (AudioEncoderProcess = Process.Start(EncoderStartInfo)) {
@@ -52,7 +52,7 @@ namespace URadioServer {
 			EncoderWorker.Start();
 		}
 
-		private void ConfigureA(int BitWidth, int NewSampleRate, int NumChannels) {
+		private void ConfigureEncoder(int BitWidth, int NewSampleRate, int NumChannels) {
 			System.Globalization.NumberFormatInfo nf = new System.Globalization.NumberFormatInfo();
 			nf.NumberDecimalDigits = 3;
 			nf.NumberDecimalSeparator = ".";
@@ -91,7 +91,7 @@ namespace URadioServer {
 					}
 					break;
 				default:
-					throw new NotSupportedException("Invalid number of channels (Audio.StreamChannels setting): " + NumChannels.ToString());
+					throw new NotSupportedException("Invalid number of channels (Audio.Channels setting): " + NumChannels.ToString());
 			}
 			EncoderStartInfo.Arguments = parameters; //done
 
@@ -120,7 +120,7 @@ namespace URadioServer {
 			try {
 				if (AudioChannels != realChannels || AudioSampleRate != sampleRate) {
 					if (LogEntry != null) LogEntry(this, new LogEntryEventArgs("AudioEncoder: input stream changed, reconfiguring encoder"));
-					ConfigureA(16, sampleRate, realChannels);
+					ConfigureEncoder(16, sampleRate, realChannels);
 				}
 				if (AcceptInput && !Restart) {
 					AudioEncoderProcess.StandardInput.BaseStream.Write(data, 0, length);

@@ -84,9 +84,9 @@ namespace URadioServer
         public override void Configure(AudioProcessor Processor)
         {
             base.Configure(Processor);
-            ConfigureA(16, 44100, 1);
+            ConfigureEncoder(16, 44100, 1);
         }
-        private void ConfigureA(int BitWidth, int NewSampleRate, int NumChannels)
+        private void ConfigureEncoder(int BitWidth, int NewSampleRate, int NumChannels)
         {
             if (LogEntry != null)
                 LogEntry(this, new LogEntryEventArgs(string.Format("AudioEncoder: Reconfiguring liblame: sri={0} q={1} vbr={2} br={3} maxbr={4} vbrq={5} lp={6} lpw={7} sro={8}, c={9} cm={10}",
@@ -163,7 +163,7 @@ namespace URadioServer
                         }
                         break;
                     default:
-                        throw new NotSupportedException("Invalid number of channels (Audio.StreamChannels setting): " + NumChannels.ToString());
+                        throw new NotSupportedException("Invalid number of channels (Audio.Channels setting): " + NumChannels.ToString());
                 }
                 lame_init_params(encoder);
             }
@@ -208,7 +208,7 @@ namespace URadioServer
                 {
                     if (LogEntry != null)
                         LogEntry(this, new LogEntryEventArgs("AudioEncoder: input stream changed, reconfiguring encoder"));
-                    ConfigureA(16, sampleRate, realChannels);
+                    ConfigureEncoder(16, sampleRate, realChannels);
                 }
 
                 lock (monitor)
