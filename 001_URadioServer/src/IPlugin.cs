@@ -1,5 +1,4 @@
 using System;
-using UCIS.Core;
 namespace URadioServer
 {
     public interface IPluginInvoker

@@ -6,7 +6,6 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Collections.Generic;
 using UCIS.Pml;
-using UCIS.Net.Mail;
 using UCIS.Cci;
 using URadioServer.DraleTor;
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO.Ports;
 using System.Threading;
-using UCIS.DSP;
 using URadioServer.Radio;
 
 namespace Radio.Other
