@@ -473,16 +473,13 @@ namespace URadioServer
             //try to execute the request
             TuneRequest t = new TuneRequest((int)frequency, (EModulation)mode, (EFilter)filter);
             this.ExecuteRequest(t);
-            //save the result for a future default request
-            if (t.Result == ChangeRequest.EResult.OK)
-            {
-                this.pFrequency = (int)frequency;
-                this.pModulation = (EModulation)mode;
-                this.pFilter = (EFilter)filter;
-            }
 
             if (t.Result == ChangeRequest.EResult.OK)
             {
+                //save the result for a future default request
+                this.pFrequency = (int)frequency;
+                this.pModulation = (EModulation)mode;
+                this.pFilter = (EFilter)filter;
                 return Result.OK;
             }
             else  if (t.Result == ChangeRequest.EResult.ERR_NOT_SUPPORTED)
